@@ -1,0 +1,25 @@
+using cil2as.Extensions;
+using ICSharpCode.Decompiler.Ast.Transforms;
+using ICSharpCode.NRefactory.CSharp;
+using Mono.Cecil;
+
+namespace cil2as.Decompiler.Transforms
+{
+	/// <summary>
+	/// Turns string indexing s[i] into s.charCodeAt(i), so the result is a character code.
+	/// </summary>
+	class ReplaceStringIndexer : DepthFirstAstTransform
+	{
+		public override object VisitIndexerExpression(IndexerExpression indexerExpression, object data)
+		{
+			var method = indexerExpression.Annotation<PropertyDefinition>();
+			if (method == null) return null;
+			// Only the Chars indexer on System.String is matched; other indexers are left alone.
+			if (method.Name != "Chars" || method.DeclaringType.FullName != "System.String") return null;
+
+			indexerExpression.ReplaceWith(
+				indexerExpression.Target.Detach().Invoke("charCodeAt", indexerExpression.Arguments.DetachAll()));
+			return null;
+		}
+	}
+}
