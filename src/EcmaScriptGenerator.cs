@@ -51,7 +51,7 @@ namespace cil2as
 			return typeDeclarationVisitor.TypeDeclarations;
 		}
 
-		private CompilationUnit AstFor(TypeDefinition type)
+		private SyntaxTree AstFor(TypeDefinition type)
 		{
 			return _astBuilder.AstFor(type);
 		}

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using NDesk.Options;
+using Mono.Options;
 
 namespace cil2as.Configuration
 {

@@ -194,7 +194,7 @@ namespace cil2as.Decompiler
             if (!declaringTypeIsInterface)
             {
                 Write(" ");
-                Visit(methodDeclaration.Body);
+                Visit((AstNode)methodDeclaration.Body);
             }
             else
                 WriteLine(";");

@@ -54,7 +54,7 @@ namespace cil2as.Decompiler
             return _ => true;
         }
 
-        public CompilationUnit AstFor(TypeDefinition type)
+        public SyntaxTree AstFor(TypeDefinition type)
         {
             var decompiledCompilationUnit = Decompile(type);
             ApplyTransformationPipelineTo(decompiledCompilationUnit);
@@ -76,7 +76,7 @@ namespace cil2as.Decompiler
             return block;
         }
 
-        private CompilationUnit Decompile(TypeDefinition type)
+        private SyntaxTree Decompile(TypeDefinition type)
         {
             var decompilerContext = NewDecompilerContext(type);
             var cu = Decompile(type, decompilerContext);
@@ -84,7 +84,7 @@ namespace cil2as.Decompiler
             return cu;
         }
 
-        private CompilationUnit Decompile(TypeDefinition type, DecompilerContext decompilerContext)
+        private SyntaxTree Decompile(TypeDefinition type, DecompilerContext decompilerContext)
         {
             // The cast holds because CreateType is given a TypeDefinition.
             var decompiledType = (TypeDeclaration) new AstBuilder(decompilerContext).CreateType(type);
@@ -109,12 +109,12 @@ namespace cil2as.Decompiler
         /// Wraps the type in a namespace named after its package, so later steps and output see it
         /// inside that package.
         /// </summary>
-        private static CompilationUnit AsCompilationUnit(string package, TypeDeclaration decompiledType)
+        private static SyntaxTree AsCompilationUnit(string package, TypeDeclaration decompiledType)
         {
-            var compilationUnit = new CompilationUnit();
-            compilationUnit.AddChild<AstNode>(
-                new NamespaceDeclaration {Name = package, Members = {decompiledType}},
-                CompilationUnit.MemberRole);
+            var compilationUnit = new SyntaxTree();
+            var namespaceDeclaration = new NamespaceDeclaration {Members = {decompiledType}};
+            namespaceDeclaration.AddChild(AstType.Create(package), NamespaceDeclaration.NamespaceNameRole);
+            compilationUnit.AddChild<AstNode>(namespaceDeclaration, SyntaxTree.MemberRole);
             return compilationUnit;
         }
 

@@ -889,7 +889,7 @@ namespace cil2as.Decompiler
 			return UnexpectedNode(node);
 		}
 
-		object IAstVisitor<object, object>.VisitCompilationUnit(CompilationUnit compilationUnit, object data)
+		object IAstVisitor<object, object>.VisitSyntaxTree(SyntaxTree compilationUnit, object data)
 		{
 			return UnexpectedNode(compilationUnit);
 		}
@@ -1233,7 +1233,7 @@ namespace cil2as.Decompiler
 			                       		// Object literal keys are always written as quoted,
 			                       		// escaped strings, whatever characters the identifier
 			                       		// contains.
-			                       		WriteLiteralString(slot.Identifier);
+			                       		WriteLiteralString(slot.Name);
 			                       		Write(" : ");
 			                       		Visit(slot.Expression);
 			                       	});

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using cil2as.Decompiler.Services;
 using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.NRefactory;
 using Mono.Cecil;
 using Unity.CecilTools.Extensions;
 using cil2as.Extensions;

@@ -206,7 +206,7 @@ namespace cil2as.Decompiler.Transforms
 			if(arrayObjectCreateExpression.Arguments.Count > 1) throw Errors.NotSupported(arrayObjectCreateExpression);
 			if(IsByteArray(arrayObjectCreateExpression))
 				return CLIArrayFactory().Invoke("NewByteArrayWithElements", arrayObjectCreateExpression.Initializer.Elements.DetachAll());
-			return CLIArrayFactory().Invoke("NewArrayWithElements", arrayObjectCreateExpression.Initializer.Elements.DetachAll().Prepend(TypeOfExpressionForElementType(arrayObjectCreateExpression)));
+			return CLIArrayFactory().Invoke("NewArrayWithElements", EnumerableExtensions.Prepend(arrayObjectCreateExpression.Initializer.Elements.DetachAll(), TypeOfExpressionForElementType(arrayObjectCreateExpression)));
 		}
 
 		private bool IsByteArray(ArrayCreateExpression arrayObjectCreateExpression)
@@ -278,7 +278,7 @@ namespace cil2as.Decompiler.Transforms
         {
             // The element type is always the first argument, ahead of the length or dimension
             // expressions.
-            return arrayCreateExpression.Arguments.DetachAll().Prepend(TypeOfExpressionForElementType(arrayCreateExpression));
+            return EnumerableExtensions.Prepend(arrayCreateExpression.Arguments.DetachAll(), TypeOfExpressionForElementType(arrayCreateExpression));
         }
 
         private TypeOfExpression TypeOfExpressionForElementType(ArrayCreateExpression arrayCreateExpression)

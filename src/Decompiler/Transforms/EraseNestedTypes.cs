@@ -8,13 +8,13 @@ namespace cil2as.Decompiler.Transforms
 {
 	class EraseNestedTypes : DepthFirstAstTransform
 	{
-		CompilationUnit _compilationUnit;
+		SyntaxTree _compilationUnit;
 		NamespaceDeclaration _originalNamespaceDeclaration;
 
-		public override object VisitCompilationUnit(CompilationUnit unit, object data)
+		public override object VisitSyntaxTree(SyntaxTree unit, object data)
 		{
 			_compilationUnit = unit;
-			return base.VisitCompilationUnit(unit, data);
+			return base.VisitSyntaxTree(unit, data);
 		}
 
 		public override object VisitNamespaceDeclaration(NamespaceDeclaration namespaceDeclaration, object data)
@@ -70,7 +70,7 @@ namespace cil2as.Decompiler.Transforms
 		{
 			// Each moved type gets its own namespace with the original name, added to the
 			// compilation unit.
-			_compilationUnit.AddChild(MoveToNewNamespaceDeclaration(typeDeclaration), CompilationUnit.MemberRole);
+			_compilationUnit.AddChild(MoveToNewNamespaceDeclaration(typeDeclaration), SyntaxTree.MemberRole);
 		}
 
 		NamespaceDeclaration MoveToNewNamespaceDeclaration(TypeDeclaration typeDeclaration)
@@ -82,7 +82,8 @@ namespace cil2as.Decompiler.Transforms
 
 		NamespaceDeclaration NewNamespaceDeclaration()
 		{
-			var ns = new NamespaceDeclaration(_originalNamespaceDeclaration.Name);
+			var ns = new NamespaceDeclaration();
+			ns.AddChild(AstType.Create(_originalNamespaceDeclaration.Name), NamespaceDeclaration.NamespaceNameRole);
 			// The using declarations are cloned so the moved type still resolves the same names.
 			foreach (var usingDeclaration in _originalNamespaceDeclaration.Children.OfType<UsingDeclaration>())
 				ns.AddMember(usingDeclaration.Clone());

@@ -287,7 +287,7 @@ namespace cil2as.Decompiler.Transforms {
 				.ToList();
 
 			return methodGroups.Select(g => new NamedArgumentExpression {
-				Identifier = g.OriginalName,
+				Name = g.OriginalName,
 				Expression = g.Methods.Count > 1
 					? ListLiteralWith(g.Methods.Select(pair => selector(pair.declaration)))
 					: selector(g.Methods[0].declaration)

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using cil2as.Configuration;
 using cil2as.Decompiler.Core;
 using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.NRefactory;
 using Mono.Cecil;
 using cil2as.Extensions;
 using System.Linq;

@@ -589,7 +589,7 @@ namespace cil2as.Decompiler.Transforms
 				return null;
 			}
 
-			public TypeReference VisitCompilationUnit(CompilationUnit compilationUnit, object data)
+			public TypeReference VisitSyntaxTree(SyntaxTree compilationUnit, object data)
 			{
 				return null;
 			}

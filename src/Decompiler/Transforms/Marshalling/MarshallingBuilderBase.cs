@@ -189,7 +189,7 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 		{
 			var arrayElement = new IndexerExpression(array, loopVariable);
 
-			if (arrayType.GetElementType().IsValueType())
+			if (arrayType.GetElementType().IsValueType)
 				foreach (var statement in ValueTypeArrayElementUnmarshalling(memoryBuilder, arrayElement, sizeOfElementVariable)) yield return statement;
 		}
 
