@@ -99,7 +99,7 @@ namespace cil2as
 		/// </summary>
 		private static void EnsureDirectoryExists(string directory)
 		{
-			if (Directory.Exists(directory))
+			if (string.IsNullOrEmpty(directory) || Directory.Exists(directory))
 				return;
 
 			EnsureParentDirectoryExists(directory);

@@ -166,6 +166,26 @@ namespace cil2as
 		}
 
 		/// <summary>
+		/// Arrays are untyped: with an initializer the array literal itself is written; without
+		/// one, "new Array(n)" needs exactly one size argument.
+		/// </summary>
+		public override object VisitArrayCreateExpression(ArrayCreateExpression arrayCreateExpression, object data)
+		{
+			if (!arrayCreateExpression.Initializer.IsNull)
+			{
+				Visit(arrayCreateExpression.Initializer);
+				return null;
+			}
+			// Multi-dimensional creation with several size arguments is rejected.
+			if (arrayCreateExpression.Arguments.Count != 1)
+				throw new InvalidOperationException();
+			Write("new Array(");
+			Visit(arrayCreateExpression.Arguments.Single());
+			Write(")");
+			return null;
+		}
+
+		/// <summary>
 		/// Unlike the base, this writes no space when newLine is false.
 		/// </summary>
 		protected override void WriteBlockSuffix(bool newLine)

@@ -113,7 +113,7 @@ namespace cil2as.Decompiler
         {
             var compilationUnit = new SyntaxTree();
             var namespaceDeclaration = new NamespaceDeclaration {Members = {decompiledType}};
-            namespaceDeclaration.AddChild(AstType.Create(package), NamespaceDeclaration.NamespaceNameRole);
+            namespaceDeclaration.AddChild(new SimpleType(package), NamespaceDeclaration.NamespaceNameRole);
             compilationUnit.AddChild<AstNode>(namespaceDeclaration, SyntaxTree.MemberRole);
             return compilationUnit;
         }

@@ -23,7 +23,7 @@ namespace cil2as.Decompiler
 	/// instead of producing partial output. Subclasses supply type, member, identifier and array
 	/// handling.
 	/// </summary>
-	abstract class EcmaScriptOutputVisitor : CodeGenerator, IAstVisitor<object, object>, RawTextExpression.Visitor
+	abstract class EcmaScriptOutputVisitor : CodeGenerator, IAstVisitor<object, object>, RawTextExpression.Visitor, ListLiteralExpression.Visitor, ObjectLiteralExpression.Visitor
 	{
 		/// <summary>
 		/// Sentinel passed as the visitor data to a block. It makes the block close without a

@@ -104,6 +104,22 @@ namespace cil2as.Extensions
         {
             return node.Descendants.OfType<T>();
         }
+
+        /// <summary>
+        /// Extension form of AnnotateOriginalMethodReferences.AnnotateWithOriginalMethod.
+        /// </summary>
+        public static void AnnotateWithOriginalMethod(this AstNode node)
+        {
+            Decompiler.Transforms.AnnotateOriginalMethodReferences.AnnotateWithOriginalMethod(node);
+        }
+
+        /// <summary>
+        /// Visits with null as the data, for visitors that do not use it.
+        /// </summary>
+        public static void AcceptVisitor(this AstNode node, IAstVisitor<object, object> visitor)
+        {
+            node.AcceptVisitor(visitor, null);
+        }
     }
 
     // ReSharper restore PossibleInvalidOperationException

@@ -52,5 +52,11 @@ namespace cil2as.Extensions
 			block.AddRange(statements);
 			return block;
 		}
+
+		public static BlockStatement WithStatement(this BlockStatement block, Statement statement)
+		{
+			block.Add(statement);
+			return block;
+		}
 	}
 }

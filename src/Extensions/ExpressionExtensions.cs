@@ -137,6 +137,16 @@ namespace cil2as.Extensions
 			return new IdentifierExpression(identifier);
 		}
 
+		/// <summary>
+		/// Adds the type argument and returns the same node, so a call can follow, as in
+		/// Vector.&lt;T&gt;(...).
+		/// </summary>
+		public static IdentifierExpression WithTypeArgument(this IdentifierExpression identifier, AstType typeArgument)
+		{
+			identifier.TypeArguments.Add(typeArgument);
+			return identifier;
+		}
+
 		public static bool IsBeingAssignedTo(this Expression expression)
 		{
 			// The role and the parent type are both checked. This is true for the target of any

@@ -83,7 +83,7 @@ namespace cil2as.Decompiler.Transforms
 		NamespaceDeclaration NewNamespaceDeclaration()
 		{
 			var ns = new NamespaceDeclaration();
-			ns.AddChild(AstType.Create(_originalNamespaceDeclaration.Name), NamespaceDeclaration.NamespaceNameRole);
+			ns.AddChild(new SimpleType(_originalNamespaceDeclaration.Name), NamespaceDeclaration.NamespaceNameRole);
 			// The using declarations are cloned so the moved type still resolves the same names.
 			foreach (var usingDeclaration in _originalNamespaceDeclaration.Children.OfType<UsingDeclaration>())
 				ns.AddMember(usingDeclaration.Clone());

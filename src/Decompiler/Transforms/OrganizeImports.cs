@@ -4,6 +4,7 @@ using System.Linq;
 using ICSharpCode.NRefactory.CSharp;
 using Mono.Cecil;
 using Unity.CecilTools;
+using Unity.CecilTools.Extensions;
 using cil2as.Configuration;
 using cil2as.Decompiler.Transforms;
 using cil2as.Decompiler.Core;

@@ -1,0 +1,37 @@
+using cil2as.Extensions;
+using ICSharpCode.NRefactory.CSharp;
+
+namespace cil2as.Decompiler.Transforms
+{
+	/// <summary>
+	/// Replaces each reference to a mapped type (System.Array, ASObject) by the type TypeMapper
+	/// maps it to. The new node keeps the original annotations, so OrganizeImports still sees
+	/// the mapped type and imports its replacement.
+	/// </summary>
+	class ApplyTypeMappings : DepthFirstAstTransform
+	{
+		public override object VisitSimpleType(SimpleType simpleType, object data)
+		{
+			base.VisitSimpleType(simpleType, data);
+			Map(simpleType);
+			return null;
+		}
+
+		public override object VisitMemberType(MemberType memberType, object data)
+		{
+			base.VisitMemberType(memberType, data);
+			Map(memberType);
+			return null;
+		}
+
+		static void Map(AstType type)
+		{
+			var typeReference = type.OptionalTypeReference();
+			if (typeReference == null)
+				return;
+			var mapped = TypeMapper.MapType(typeReference);
+			if (mapped != null)
+				type.ReplaceWith(mapped.WithAnnotations(type));
+		}
+	}
+}
