@@ -73,12 +73,13 @@ namespace Unity.CecilTools.Extensions
 		}
 
 		/// <summary>
-		/// Arrays, by-refs and pointers resolve to their element type and generic parameters to
-		/// nothing, so only plain types and generic instances are asked about their definition.
+		/// Arrays, by-refs and pointers resolve to their element type, generic parameters and
+		/// references made up without a scope (the runtime library's types) to nothing, so only
+		/// plain types and generic instances are asked about their definition.
 		/// </summary>
 		internal static bool IsNamedType(TypeReference type)
 		{
-			return !type.IsGenericParameter && (!(type is TypeSpecification) || type.IsGenericInstance);
+			return !type.IsGenericParameter && type.Scope != null && (!(type is TypeSpecification) || type.IsGenericInstance);
 		}
 	}
 }

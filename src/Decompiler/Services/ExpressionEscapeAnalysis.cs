@@ -20,10 +20,10 @@ namespace cil2as.Decompiler.Services
 		}
 
 		/// <summary>
-		/// True when the value is read from (a field or property read or a call on it), copied from (the
-		/// argument of Assign) or passed to a method, operator or setter that does not keep its
-		/// parameter. Values kept in variables, fields, returned, cast or used anywhere else may
-		/// live on.
+		/// True when the value is read from (a field or property read or a call on it), copied
+		/// from (the argument of Assign) or passed to a method, operator or setter that does not
+		/// keep its parameter. Values kept in variables, fields, returned, cast or used anywhere
+		/// else may live on.
 		/// </summary>
 		public bool IsGuaranteedToNotLiveLongerThanOneFrame(Expression expression)
 		{

@@ -111,18 +111,18 @@ namespace cil2as.Decompiler.Services
 			{
 				case Code.Stfld:
 				case Code.Stsfld:
-					return operand == 0 && !((FieldReference) consumer.Operand).FieldType.IsStruct();
+					return operand == 0 && !IsStruct(((FieldReference) consumer.Operand).FieldType);
 				case Code.Stelem_Any:
-					return operand == 0 && !((TypeReference) consumer.Operand).IsStruct();
+					return operand == 0 && !IsStruct((TypeReference) consumer.Operand);
 				case Code.Stloc:
 				case Code.Stloc_S:
 				case Code.Stloc_0:
 				case Code.Stloc_1:
 				case Code.Stloc_2:
 				case Code.Stloc_3:
-					return !VariableOf(consumer, method).VariableType.IsStruct();
+					return !IsStruct(VariableOf(consumer, method).VariableType);
 				case Code.Ret:
-					return !method.ReturnType.IsStruct();
+					return !IsStruct(method.ReturnType);
 				case Code.Dup:
 					return true;
 				default:
@@ -332,6 +332,14 @@ namespace cil2as.Decompiler.Services
 		private static bool IsOverridable(MethodDefinition method)
 		{
 			return method.IsVirtual && !method.IsFinal && !method.DeclaringType.IsSealed;
+		}
+
+		/// <summary>
+		/// Metadata tells value types apart, so only those are resolved.
+		/// </summary>
+		private static bool IsStruct(TypeReference type)
+		{
+			return type.IsValueType && type.IsStruct();
 		}
 
 		private static bool IsStarg(Instruction instruction)

@@ -25,23 +25,16 @@ namespace cil2as.Decompiler.Services
 
 		public CopyRequirement DoesTypeTransitionRequireCopy(TypeReference toType, Expression fromExpression)
 		{
-			var fromType = _typeInference.TypeOf(fromExpression);
-			var fromStruct = IsStruct(fromType);
+			var fromStruct = IsStruct(_typeInference.TypeOf(fromExpression));
+			var toStruct = IsStruct(toType);
 
-			if (fromStruct)
-			{
-				// Only a struct moving into a struct, a box or a type parameter is copied.
-				if (!toType.IsStruct() && toType.IsValueType)
-					return CopyRequirement.None;
-				if (IsNewValue(fromExpression))
-					return CopyRequirement.None;
-			}
-			// Unboxing: the boxed instance is shared by everyone holding the box.
-			else if (!IsStruct(toType))
+			// A struct is copied when it moves into a struct, a box or a type parameter, unless it
+			// is new; a struct taken out of a box is always copied, as the box may be shared.
+			if (fromStruct ? (toType.IsValueType && !toStruct) || IsNewValue(fromExpression) : !toStruct)
 				return CopyRequirement.None;
 
 			// A boxed copy may be kept anywhere.
-			if (!IsStruct(toType))
+			if (!toStruct)
 				return CopyRequirement.LongTerm;
 
 			// The copy of an unboxing cast replaces the cast, so its use is that of the cast.

@@ -37,7 +37,7 @@ namespace cil2as.Decompiler.Services
 		/// </summary>
 		public static bool IsPoolableStruct(TypeReference type)
 		{
-			if (type == null || type.IsGenericInstance || type.HasGenericParameters || !type.IsStruct() || TypeMapper.IsBuiltin(type))
+			if (type == null || !type.IsValueType || type.IsGenericInstance || type.HasGenericParameters || !type.IsStruct() || TypeMapper.IsBuiltin(type))
 				return false;
 			var definition = type.Resolve();
 			return definition != null && !definition.IsEnum && !definition.HasGenericParameters;

@@ -4,7 +4,7 @@ using ICSharpCode.NRefactory.CSharp;
 namespace cil2as.Decompiler.Transforms
 {
 	/// <summary>
-	/// Replaces each reference to a mapped type (System.Array, ASObject) by the type TypeMapper
+	/// Replaces each reference to a mapped type (System.Array, ASObject, the primitives) by the type TypeMapper
 	/// maps it to. The new node keeps the original annotations, so OrganizeImports still sees
 	/// the mapped type and imports its replacement.
 	/// </summary>
@@ -21,6 +21,16 @@ namespace cil2as.Decompiler.Transforms
 		{
 			base.VisitMemberType(memberType, data);
 			Map(memberType);
+			return null;
+		}
+
+		public override object VisitPrimitiveType(PrimitiveType primitiveType, object data)
+		{
+			// C# keywords become the builtin ActionScript names (double gives Number).
+			var typeReference = primitiveType.OptionalTypeReference();
+			var builtinName = typeReference == null ? null : TypeMapper.BuiltinActionScriptTypeNameFor(typeReference.FullName);
+			if (builtinName != null)
+				primitiveType.Keyword = builtinName;
 			return null;
 		}
 

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using ICSharpCode.NRefactory;
 using ICSharpCode.NRefactory.CSharp;
 using Mono.Cecil;
@@ -20,6 +21,13 @@ namespace cil2as.Decompiler.Transforms
             // Identifiers have no child nodes, so no base visit is needed before renaming.
             MangleFieldName(identifierExpression, mangled => identifierExpression.Identifier = mangled);
             return null;
+        }
+
+        public override object VisitFieldDeclaration(FieldDeclaration fieldDeclaration, object data)
+        {
+            // The declaration takes the name its references get.
+            MangleFieldName(fieldDeclaration, mangled => fieldDeclaration.Variables.Single().Name = mangled);
+            return base.VisitFieldDeclaration(fieldDeclaration, data);
         }
 
         private static void MangleFieldName(AbstractAnnotatable fieldRef, Action<string> renameTo)

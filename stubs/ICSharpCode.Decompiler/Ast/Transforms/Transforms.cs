@@ -73,7 +73,10 @@ namespace ICSharpCode.Decompiler.Ast.Transforms
 				Expression concat = arguments[0];
 				for (var i = 1; i < arguments.Length; i++)
 					concat = new BinaryOperatorExpression(concat, BinaryOperatorType.Add, arguments[i]);
-				Replace(invocationExpression, concat);
+				// No method annotation: a + with one is read as a user-defined operator.
+				invocationExpression.ReplaceWith(concat);
+				if (invocationExpression.Annotation<TypeInformation>() != null)
+					concat.AddAnnotation(invocationExpression.Annotation<TypeInformation>());
 				return null;
 			}
 			var binary = BinaryOperatorFor(method.Name);
