@@ -18,8 +18,10 @@ namespace cil2as.Tests
 			Environment.GetEnvironmentVariable("NUGET_PACKAGES") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".nuget", "packages"),
 			"microsoft.netframework.referenceassemblies.net35", "1.0.3", "build", ".NETFramework", "v3.5");
 
-		public static readonly string Samples = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "Samples", "bin",
-			new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net35", "Samples.dll"));
+		public static readonly string TestsDirectory = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", ".."));
+
+		public static readonly string Samples = Path.Combine(TestsDirectory, "Samples", "bin",
+			new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net35", "Samples.dll");
 
 		public readonly string OutputDir = Path.Combine(Path.GetTempPath(), "cil2as-tests", Guid.NewGuid().ToString("N"));
 		public int ExitCode;
@@ -30,9 +32,13 @@ namespace cil2as.Tests
 			return new Conversion().Run(arguments);
 		}
 
+		/// <summary>
+		/// The sample assembly with the options, its references resolved from the .NET 3.5
+		/// reference assemblies.
+		/// </summary>
 		public static Conversion OfSamples(params string[] options)
 		{
-			return Of(options.Concat(new[] { Samples }).ToArray());
+			return Of(options.Concat(new[] { Samples, "--baseclasslibraries-directory:" + ReferenceAssemblies }).ToArray());
 		}
 
 		Conversion Run(string[] arguments)
@@ -42,7 +48,8 @@ namespace cil2as.Tests
 			Console.SetError(errors);
 			try
 			{
-				ExitCode = Program.Main(arguments.Concat(new[] { OutputDir, "--baseclasslibraries-directory:" + ReferenceAssemblies }).ToArray());
+				// The output directory comes last, after any other argument.
+				ExitCode = Program.Main(arguments.Length == 0 ? arguments : arguments.Concat(new[] { OutputDir }).ToArray());
 			}
 			finally
 			{
@@ -50,6 +57,20 @@ namespace cil2as.Tests
 			}
 			Errors = errors.ToString();
 			return this;
+		}
+
+		/// <summary>
+		/// Compiles a source file with Mono's mcs, which also writes the .mdb symbol file beside the
+		/// assembly.
+		/// </summary>
+		public static string CompileWithMono(string sourceFile)
+		{
+			var assembly = Path.Combine(Path.GetTempPath(), "cil2as-tests", Guid.NewGuid().ToString("N"), Path.GetFileNameWithoutExtension(sourceFile) + ".dll");
+			Directory.CreateDirectory(Path.GetDirectoryName(assembly));
+			using (var mcs = System.Diagnostics.Process.Start("mcs", new[] { "-debug", "-target:library", "-out:" + assembly, sourceFile }))
+				mcs.WaitForExit();
+			Assert.True(System.IO.File.Exists(assembly + ".mdb"), "mcs wrote no " + assembly + ".mdb");
+			return assembly;
 		}
 
 		public string File(string relativePath)
