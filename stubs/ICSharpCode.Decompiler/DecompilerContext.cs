@@ -8,14 +8,13 @@ namespace ICSharpCode.Decompiler
 {
 	public class DecompilerContext
 	{
-		public readonly ModuleDefinition CurrentModule;
 		public TypeDefinition CurrentType;
 		public CancellationToken CancellationToken;
 		public DecompilerSettings Settings = new DecompilerSettings();
 
+		/// <summary>The module is found again through the types and methods given to AstBuilder.</summary>
 		public DecompilerContext(ModuleDefinition currentModule)
 		{
-			CurrentModule = currentModule;
 		}
 	}
 

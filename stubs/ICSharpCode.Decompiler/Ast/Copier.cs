@@ -81,6 +81,9 @@ namespace ICSharpCode.Decompiler.Ast
 			var conversionResult = implicitConversion != null ? implicitConversion.ConversionResolveResult : result as Semantics.ConversionResolveResult;
 			var method = operatorResult != null ? operatorResult.UserDefinedOperatorMethod
 				: conversionResult != null && conversionResult.Conversion.IsUserDefined ? conversionResult.Conversion.Method : null;
+			var methodGroup = result as Semantics.MethodGroupResolveResult;
+			if (methodGroup != null && node.Annotation<IL.IL.NewObj>() != null && copy is Expression)
+				return DelegateCreation(node, (Expression)copy, methodGroup.MethodName);
 			if (method == null || !(copy is Expression))
 				return copy;
 			IEnumerable<Expression> arguments;
@@ -108,6 +111,20 @@ namespace ICSharpCode.Decompiler.Ast
 			foreach (var annotation in copy.Annotations.OfType<TypeInformation>())
 				invocation.AddAnnotation(annotation);
 			return invocation;
+		}
+
+		/// <summary>A method group converted to a delegate is written new D(method), as the old decompiler did.</summary>
+		Expression DelegateCreation(Syntax.AstNode node, Expression methodGroup, string methodName)
+		{
+			var constructor = FromIL<MethodReference>(node, m => m.Name == ".ctor");
+			var method = FromIL<MethodReference>(node, m => m.Name == methodName, true);
+			if (constructor == null || method == null)
+				return methodGroup;
+			methodGroup.AddAnnotation(method);
+			var creation = new ObjectCreateExpression(Shapes.AstTypeFor(constructor.DeclaringType), methodGroup);
+			creation.AddAnnotation(constructor);
+			creation.AddAnnotation(new TypeInformation(constructor.DeclaringType));
+			return creation;
 		}
 
 		Expression OperatorTarget(TS.IMethod method)
@@ -171,7 +188,7 @@ namespace ICSharpCode.Decompiler.Ast
 				{
 					var i = 0;
 					foreach (var declaration in copy.Children.OfType<ParameterDeclaration>())
-						if (i < parameters.Count)
+						if (i < parameters.Count && declaration.Annotation<ParameterDefinition>() == null)
 							declaration.AddAnnotation(parameters[i++]);
 				}
 				AnnotateAccessors(copy, property, definition as EventDefinition);
@@ -252,16 +269,17 @@ namespace ICSharpCode.Decompiler.Ast
 			var property = definition as PropertyDefinition;
 			if (property != null)
 			{
-				var accessor = FromIL<MethodReference>(node, m => m.Name == "get_" + property.Name || m.Name == "set_" + property.Name || m.Name.EndsWith("." + property.Name.Replace("." , "_")))
+				var accessor = FromIL<MethodReference>(node, m => (property.GetMethod != null && m.Name == property.GetMethod.Name) || (property.SetMethod != null && m.Name == property.SetMethod.Name))
 					?? (MethodReference)property.GetMethod ?? property.SetMethod;
 				copy.AddAnnotation(accessor);
 			}
 		}
 
 		/// <summary>The operand of the IL instruction that the node was decompiled from.</summary>
-		T FromIL<T>(Syntax.AstNode node, Func<T, bool> predicate) where T : class
+		T FromIL<T>(Syntax.AstNode node, Func<T, bool> predicate, bool withArguments = false) where T : class
 		{
-			foreach (var instruction in node.Annotations.OfType<IL.IL.ILInstruction>())
+			var annotations = node.Annotations.OfType<IL.IL.ILInstruction>();
+			foreach (var instruction in withArguments ? annotations.SelectMany(i => i.Descendants) : annotations)
 			{
 				var function = instruction.Ancestors.OfType<IL.IL.ILFunction>().FirstOrDefault();
 				var method = function == null || function.Method == null ? null : engine.Definition(function.Method) as MethodDefinition;

@@ -55,6 +55,8 @@ namespace ICSharpCode.Decompiler.Ast
 				UsingDeclarations = true,
 				AlwaysQualifyMemberReferences = true,
 				ExtensionMethods = false,
+				// A params argument stays the array it is passed as (new object[] { ... }).
+				ExpandParamsArguments = false,
 				ThrowOnAssemblyResolveErrors = false,
 			};
 			if (typeSystem == null)
