@@ -80,8 +80,11 @@ namespace cil2as.Tests
 		[Fact]
 		public void CherryPickConvertsThePickedMembersOfEachType()
 		{
-			var conversion = Conversion.OfSamples("--cherry-pick:Samples.Auto.Calculator::Twice(System.Int32)", "--cherry-pick:Samples.Filtering.Marked::Twice(System.Int32)");
+			// The second assembly defines neither picked type.
+			var broken = Conversion.CompileWithMono(Path.Combine(Conversion.TestsDirectory, "Data", "Broken.cs"));
+			var conversion = Conversion.OfSamples(broken, "--cherry-pick:Samples.Auto.Calculator::Twice(System.Int32)", "--cherry-pick:Samples.Filtering.Marked::Twice(System.Int32)");
 
+			Assert.Equal(0, conversion.ExitCode);
 			Assert.Equal(new[] { "Samples/Auto/Calculator.as", "Samples/Filtering/Marked.as" }, conversion.Files);
 			Assert.Contains("Calculator_Twice_Int32", conversion.File("Samples/Auto/Calculator.as"));
 			Assert.DoesNotContain("Skipped", conversion.File("Samples/Filtering/Marked.as"));

@@ -25,7 +25,7 @@ namespace cil2as.Configuration
 			return from typeDef in
 						   (from m in modules from t in typeList select new { m, t })
 							.Select(a => new { a, typeDef = a.m.GetType(a.t) })
-					where typeDef != null
+					where typeDef.typeDef != null
 					select typeDef.typeDef;
 		}
 		
