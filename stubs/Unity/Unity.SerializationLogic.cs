@@ -54,8 +54,9 @@ namespace Unity.SerializationLogic
 		/// <summary>
 		/// Types whose instances are (de)serialized by their own generated methods: the engine's
 		/// structs, and outside the engine and the class library, UnityEngine.Object subclasses and
-		/// [Serializable] classes and structs. Primitives, strings, enums and the engine types with
-		/// their own reader methods (GUIStyle, AnimationCurve, Gradient) are not.
+		/// [Serializable] classes and structs, none of them generic. Primitives, strings, enums and
+		/// the engine types with their own reader methods (GUIStyle, AnimationCurve, Gradient) are
+		/// not.
 		/// </summary>
 		public static bool ShouldImplementIDeserializable(TypeReference typeDeclaration)
 		{
@@ -68,9 +69,11 @@ namespace Unity.SerializationLogic
 			var ns = typeDeclaration.SafeNamespace();
 			if (ns == "UnityEngine" || ns == "System" || ns.StartsWith("System."))
 				return false;
+			var definition = typeDeclaration.CheckedResolve();
+			if (definition.HasGenericParameters)
+				return false;
 			if (UnityEngineTypePredicates.IsUnityEngineObject(typeDeclaration))
 				return true;
-			var definition = typeDeclaration.CheckedResolve();
 			return definition.IsSerializable && !definition.IsInterface && !definition.IsEnum;
 		}
 
@@ -85,7 +88,8 @@ namespace Unity.SerializationLogic
 				return true;
 			if (UnityEngineTypePredicates.IsGUIStyle(type) || UnityEngineTypePredicates.IsAnimationCurve(type) || UnityEngineTypePredicates.IsGradient(type))
 				return true;
-			return ShouldImplementIDeserializable(type);
+			// A field holds its declared type only, so abstract classes cannot be read back.
+			return ShouldImplementIDeserializable(type) && !type.CheckedResolve().IsAbstract;
 		}
 
 		static bool IsPrimitiveOrString(TypeReference type)

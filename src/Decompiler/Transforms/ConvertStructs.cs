@@ -1,17 +1,26 @@
+using System.Linq;
 using ICSharpCode.NRefactory.CSharp;
+using cil2as.Extensions;
 
 namespace cil2as.Decompiler.Transforms
 {
 	/// <summary>
 	/// ActionScript has no structs: after PreserveValueTypeSemantics has given them their copy
-	/// members, structs are declared as classes.
+	/// members, structs are declared as classes deriving from System.CLIObject, whose
+	/// Object_Equals_Object their Equals overrides.
 	/// </summary>
 	class ConvertStructs : DepthFirstAstTransform
 	{
 		public override object VisitTypeDeclaration(TypeDeclaration typeDeclaration, object data)
 		{
 			if (typeDeclaration.ClassType == ClassType.Struct)
+			{
 				typeDeclaration.ClassType = ClassType.Class;
+				var baseTypes = typeDeclaration.BaseTypes;
+				var baseType = ActionScriptAstNodeBuilder.AstTypeFor(new MappedTypeReference("System", "CLIObject", typeDeclaration.Definition().BaseType));
+				if (baseTypes.Count > 0) baseTypes.InsertBefore(baseTypes.First(), baseType);
+				else baseTypes.Add(baseType);
+			}
 			return base.VisitTypeDeclaration(typeDeclaration, data);
 		}
 	}

@@ -51,6 +51,22 @@ namespace cil2as.Decompiler.Transforms
 		}
 
 		/// <summary>
+		/// The backing field of an event is compiler-generated, like the cached delegates that
+		/// EraseDelegates drops; annotated with a plain reference to itself in place of its
+		/// definition, it stays declared for the accessors and the code that use it.
+		/// </summary>
+		public override object VisitFieldDeclaration(FieldDeclaration fieldDeclaration, object data)
+		{
+			var field = fieldDeclaration.Definition();
+			if (field != null && field.DeclaringType.Events.Any(e => e.Name == field.Name))
+			{
+				fieldDeclaration.RemoveAnnotations<FieldDefinition>();
+				fieldDeclaration.AddAnnotation(new FieldReference(field.Name, field.FieldType, field.DeclaringType));
+			}
+			return base.VisitFieldDeclaration(fieldDeclaration, data);
+		}
+
+		/// <summary>
 		/// Subscriptions (x.E += h, written x.E = x.E + h after EraseCompoundAssignmentOperators)
 		/// become calls of the add or remove method.
 		/// </summary>

@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using Samples.Shapes;
+
+namespace Samples.Steps
+{
+	/// <summary>
+	/// Uses of the Shapes types that the pipeline steps rewrite (tests/PipelineStepTests.cs).
+	/// </summary>
+	public class Lamp
+	{
+		public Color Tint;
+
+		public bool IsRed()
+		{
+			return Tint == Color.Red;
+		}
+
+		public static void Double(Counter counter)
+		{
+			counter.Count = counter.Count * 2;
+		}
+
+		public static void Listen(Counter counter, Changed handler)
+		{
+			counter.OnChanged += handler;
+			counter.OnChanged -= handler;
+		}
+
+		public static int Filtered(List<int> numbers)
+		{
+			return Algorithms.Filter(numbers, delegate(int n) { int t = n * 2; return t > 2; }).Count
+				+ Algorithms.Filter(numbers, delegate(int n) { int t = n * 3; return t > 3; }).Count;
+		}
+
+		public static double Measure(Array values, long size, char unit)
+		{
+			return values.Length * size + unit;
+		}
+	}
+
+	public interface ISwitch
+	{
+		event Changed Switched;
+	}
+
+	/// <summary>
+	/// A derived type with fields, a constructor and a loop over arrays (tests/JavaScriptTests.cs).
+	/// </summary>
+	public class Square : Shape
+	{
+		private int[] sides;
+		private int turns;
+		private Point corner;
+
+		public Square()
+		{
+			sides = new int[4];
+			turns = 1;
+		}
+
+		public int Perimeter()
+		{
+			int[] weights = { 1, 2 };
+			int total = 0;
+			for (int i = 0; i < sides.Length; i++)
+				total += sides[i] * weights[i % 2];
+			return total + corner.X;
+		}
+
+		public override double Area()
+		{
+			return turns;
+		}
+	}
+}
