@@ -22,6 +22,7 @@ namespace cil2as.Tests
 			Assert.Contains("package Samples.Shapes {", rectangle);
 			Assert.Contains("public class Rectangle extends Shape {", rectangle);
 			Assert.Contains("return this.Rectangle$width$ * this.Rectangle$height$;", rectangle);
+			Assert.Contains("this.Rectangle_Constructor_Double_Double(side, side);", conversion.File("Samples/Shapes/Square.as"));
 			Assert.Contains("public interface IShape", conversion.File("Samples/Shapes/IShape.as"));
 			var algorithms = conversion.File("Samples/Shapes/Algorithms.as");
 			Assert.Contains("switch (color) {", algorithms);

@@ -53,6 +53,13 @@ namespace Samples.Shapes
 		}
 	}
 
+	public class Square : Rectangle
+	{
+		public Square(double side) : base(side, side)
+		{
+		}
+	}
+
 	public enum Color
 	{
 		Red,

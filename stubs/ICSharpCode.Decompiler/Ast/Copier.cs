@@ -218,7 +218,7 @@ namespace ICSharpCode.Decompiler.Ast
 					copy.AddAnnotation(type);
 			}
 			var member = result is Semantics.MemberResolveResult ? ((Semantics.MemberResolveResult)result).Member : null;
-			if (member != null && (copy is InvocationExpression || copy is ObjectCreateExpression || copy is MemberReferenceExpression || copy is IdentifierExpression || copy is IndexerExpression))
+			if (member != null && (copy is InvocationExpression || copy is ObjectCreateExpression || copy is ConstructorInitializer || copy is MemberReferenceExpression || copy is IdentifierExpression || copy is IndexerExpression))
 				AnnotateMember(node, copy, member);
 			if (copy is Statement && !(copy is BlockStatement))
 			{
