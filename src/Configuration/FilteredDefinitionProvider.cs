@@ -43,7 +43,10 @@ namespace cil2as.Configuration
 
 		public TypeReference TypeReferenceFor(Type runtimeType)
 		{
-			return Module.Import(runtimeType);
+			var reference = Module.Import(runtimeType);
+			// The converted module's own corlib, not the one this program runs on.
+			reference.Scope = Module.TypeSystem.Corlib;
+			return reference;
 		}
 
 		public IEnumerable<TypeDefinition> Types

@@ -107,6 +107,12 @@ namespace Samples.Shapes
 		public class Step
 		{
 			public int Size = 1;
+			public int? Limit;
+
+			public int Bound()
+			{
+				return Limit ?? Size;
+			}
 		}
 	}
 

@@ -52,8 +52,10 @@ namespace cil2as.Decompiler.Transforms
 				return elementType.IsStruct() ? AstTypeFor(elementType) : ByRef();
 			}
 
+			// A generic parameter is no ActionScript type (nor a class "as" accepts): it is erased
+			// to Object, as EraseGenerics does; the annotation keeps it for the type expressions.
 			if (type.IsGenericParameter)
-				return new SimpleType(type.Name).WithAnnotation(type);
+				return new PrimitiveType("Object").WithAnnotation(type);
 
 			if (TypeMapper.IsBuiltin(type))
 				return new PrimitiveType(TypeMapper.BuiltinActionScriptTypeNameFor(type.FullName)).WithAnnotation(type);

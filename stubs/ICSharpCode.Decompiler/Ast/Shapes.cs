@@ -23,7 +23,13 @@ namespace ICSharpCode.Decompiler.Ast
 			foreach (var node in root.DescendantsAndSelf.ToList())
 			{
 				var invocation = node as InvocationExpression;
-				if (invocation != null)
+				if (invocation != null && IsTypeFromHandle(invocation))
+				{
+					var typeOf = ((MemberReferenceExpression)invocation.Arguments.Single()).Target;
+					typeOf.Remove();
+					invocation.ReplaceWith(typeOf);
+				}
+				else if (invocation != null)
 					AddTypeArguments(invocation);
 				var arrayCreation = node as ArrayCreateExpression;
 				if (arrayCreation != null)
@@ -39,6 +45,15 @@ namespace ICSharpCode.Decompiler.Ast
 					MoveStaticInitializers(type);
 			}
 			return root;
+		}
+
+		/// <summary>Type.GetTypeFromHandle(typeof(T).TypeHandle) is written typeof(T), as the old decompiler wrote ldtoken.</summary>
+		static bool IsTypeFromHandle(InvocationExpression invocation)
+		{
+			var method = invocation.Annotation<MethodReference>();
+			var argument = invocation.Arguments.Count == 1 ? invocation.Arguments.Single() as MemberReferenceExpression : null;
+			return method != null && method.Name == "GetTypeFromHandle" && method.DeclaringType.FullName == "System.Type"
+				&& argument != null && argument.MemberName == "TypeHandle" && argument.Target is TypeOfExpression;
 		}
 
 		/// <summary>Generic calls carry their type arguments (11 leaves out the ones it can infer).</summary>
