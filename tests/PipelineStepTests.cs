@@ -30,7 +30,10 @@ namespace cil2as.Tests
 			Assert.Contains("public function get Counter_Count(): int {", counter);
 			Assert.Contains("public function set Counter_Count_Int32(value: int): void {", counter);
 			Assert.Contains("public static function get Shape_Created(): int {", conversion.File("Samples/Shapes/Shape.as"));
-			Assert.Contains("counter.Counter_Count_Int32 = counter.Counter_Count * 2;", conversion.File("Samples/Steps/Lamp.as"));
+			var lamp = conversion.File("Samples/Steps/Lamp.as");
+			Assert.Contains("counter.Counter_Count_Int32 = counter.Counter_Count * 2;", lamp);
+			Assert.Contains("public function Lamp_get_Item_Int32(index: int): int {", lamp);
+			Assert.Contains("this.Lamp_set_Item_Int32_Int32(index + 1, this.Lamp_get_Item_Int32(index) + value);", lamp);
 		}
 
 		[Fact]

@@ -33,6 +33,12 @@ namespace Samples.Steps
 				+ Algorithms.Filter(numbers, delegate(int n) { int t = n * 3; return t > 3; }).Count;
 		}
 
+		public int this[int index]
+		{
+			get { return index; }
+			set { this[index + 1] = this[index] + value; }
+		}
+
 		public static double Measure(Array values, long size, char unit)
 		{
 			return values.Length * size + unit;

@@ -9,18 +9,44 @@ namespace cil2as.Decompiler.Transforms
 	/// <summary>
 	/// Replaces each property and indexer declaration by one method per accessor. Accessors of
 	/// simple properties are marked as getter or setter, so they print as "function get/set";
-	/// accessors with index parameters stay plain methods under their own names (get_Item).
+	/// accessors with index parameters stay plain methods under their own names (get_Item), which
+	/// the uses of the indexer call.
 	/// </summary>
 	class ConvertPropertyAccessors : DepthFirstAstTransform
 	{
+		public override object VisitIndexerExpression(IndexerExpression indexerExpression, object data)
+		{
+			base.VisitIndexerExpression(indexerExpression, data);
+			var indexer = indexerExpression.Annotation<PropertyDefinition>();
+			if (indexer == null)
+				return null;
+			// a[i] = v becomes a.set_Item(i, v) and any other a[i] becomes a.get_Item(i).
+			if (indexerExpression.IsBeingAssignedTo())
+				indexerExpression.Parent.ReplaceWith(AccessorCall(indexerExpression, indexer.SetMethod, ((AssignmentExpression) indexerExpression.Parent).Right.Detach()));
+			else
+				indexerExpression.ReplaceWith(AccessorCall(indexerExpression, indexer.GetMethod));
+			return null;
+		}
+
+		static InvocationExpression AccessorCall(IndexerExpression indexerExpression, MethodDefinition accessor, params Expression[] value)
+		{
+			var reference = indexerExpression.Annotation<MethodReference>();
+			return indexerExpression.Target.Detach()
+				.Invoke(accessor.Name, indexerExpression.Arguments.DetachAll().Concat(value))
+				.WithAnnotation(reference != null && reference.Name == accessor.Name ? reference : accessor);
+		}
+
 		public override object VisitPropertyDeclaration(PropertyDeclaration propertyDeclaration, object data)
 		{
+			// The accessor bodies are visited first, for the indexer uses in them.
+			base.VisitPropertyDeclaration(propertyDeclaration, data);
 			ReplaceByAccessors(propertyDeclaration, propertyDeclaration.Getter, propertyDeclaration.Setter, Enumerable.Empty<ParameterDeclaration>());
 			return null;
 		}
 
 		public override object VisitIndexerDeclaration(IndexerDeclaration indexerDeclaration, object data)
 		{
+			base.VisitIndexerDeclaration(indexerDeclaration, data);
 			ReplaceByAccessors(indexerDeclaration, indexerDeclaration.Getter, indexerDeclaration.Setter, indexerDeclaration.Parameters);
 			return null;
 		}
