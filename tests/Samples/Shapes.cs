@@ -128,6 +128,12 @@ namespace Samples.Shapes
 			return total;
 		}
 
+		public static IEnumerable<int> Evens(int count)
+		{
+			for (int i = 0; i < count; i++)
+				yield return i * 2;
+		}
+
 		public static string Describe(Color color)
 		{
 			switch (color)

@@ -43,8 +43,35 @@ namespace ICSharpCode.Decompiler.Ast
 				var type = node as TypeDeclaration;
 				if (type != null)
 					MoveStaticInitializers(type);
+				if (node is GotoDefaultStatement || node is GotoCaseStatement)
+					GotoLabel((Statement)node);
+				// 11 adds forwarding methods of its own (bool IEnumerator.MoveNext() { return this.MoveNext(); }
+				// where the implementing method has another name); they have no definition in the module.
+				if (node is MethodDeclaration && node.Parent is TypeDeclaration && node.Annotation<MethodDefinition>() == null)
+					node.Remove();
 			}
 			return root;
+		}
+
+		/// <summary>
+		/// goto default and goto case jump to a label at the start of their section, as the old
+		/// decompiler wrote every jump.
+		/// </summary>
+		static void GotoLabel(Statement jump)
+		{
+			var gotoCase = jump as GotoCaseStatement;
+			var value = gotoCase == null ? null : ((PrimitiveExpression)gotoCase.LabelExpression).Value;
+			var switchStatement = jump.Ancestors.OfType<SwitchStatement>().First();
+			var section = switchStatement.SwitchSections
+				.First(s => s.CaseLabels.Any(l => gotoCase == null ? l.Expression.IsNull : l.Expression is PrimitiveExpression && Equals(((PrimitiveExpression)l.Expression).Value, value)));
+			var label = section.Statements.FirstOrDefault() as LabelStatement;
+			if (label == null)
+			{
+				var switchNumber = jump.Ancestors.Last().Descendants.OfType<SwitchStatement>().ToList().IndexOf(switchStatement);
+				label = new LabelStatement { Label = "switch" + switchNumber + "_" + (gotoCase == null ? "default" : value) };
+				section.Statements.InsertBefore(section.Statements.First(), label);
+			}
+			jump.ReplaceWith(new GotoStatement(label.Label));
 		}
 
 		/// <summary>Type.GetTypeFromHandle(typeof(T).TypeHandle) is written typeof(T), as the old decompiler wrote ldtoken.</summary>
