@@ -168,6 +168,11 @@ namespace Samples.Shapes
 			return result;
 		}
 
+		public static T FirstOrNull<T>(List<T> items) where T : class
+		{
+			return items.Count > 0 ? items[0] : null;
+		}
+
 		public static int CountPositive(List<int> numbers)
 		{
 			int threshold = 0;

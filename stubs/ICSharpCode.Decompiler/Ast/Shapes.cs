@@ -43,6 +43,9 @@ namespace ICSharpCode.Decompiler.Ast
 				var type = node as TypeDeclaration;
 				if (type != null)
 					MoveStaticInitializers(type);
+				var memberType = node as MemberType;
+				if (memberType != null && memberType.Annotation<TypeReference>() != null && !memberType.Annotation<TypeReference>().IsNested)
+					WithoutNamespace(memberType);
 				if (node is GotoDefaultStatement || node is GotoCaseStatement)
 					GotoLabel((Statement)node);
 				// 11 adds forwarding methods of its own (bool IEnumerator.MoveNext() { return this.MoveNext(); }
@@ -51,6 +54,22 @@ namespace ICSharpCode.Decompiler.Ast
 					node.Remove();
 			}
 			return root;
+		}
+
+		/// <summary>
+		/// A type is written by its short name, even where 11 qualifies it with its namespace
+		/// (Metadata.ElementType beside a property named ElementType).
+		/// </summary>
+		static void WithoutNamespace(MemberType memberType)
+		{
+			var simpleType = new SimpleType(memberType.MemberName);
+			foreach (var typeArgument in memberType.TypeArguments.ToList())
+			{
+				typeArgument.Remove();
+				simpleType.TypeArguments.Add(typeArgument);
+			}
+			simpleType.AddAnnotation(memberType.Annotation<TypeReference>());
+			memberType.ReplaceWith(simpleType);
 		}
 
 		/// <summary>

@@ -127,8 +127,9 @@ namespace cil2as.Decompiler.Transforms.Generics
 		public override object VisitSimpleType(SimpleType simpleType, object data)
 		{
 			// Type arguments are skipped, so generic parameters inside generic instance types are
-			// not replaced by Object.
-			if (simpleType.IsTypeArgument()) 
+			// not replaced by Object; so is the constrained type parameter of a constraint, whose
+			// role takes only a SimpleType.
+			if (simpleType.IsTypeArgument() || simpleType.Role == Roles.ConstraintTypeParameter) 
 				return null;
 
 			var reference = simpleType.OptionalTypeReference();
