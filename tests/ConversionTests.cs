@@ -33,10 +33,11 @@ namespace cil2as.Tests
 		[Fact]
 		public void JavaScriptWritesJsFiles()
 		{
-			var conversion = Conversion.OfSamples("--javascript", "--types:Samples.Shapes.Rectangle,Samples.Shapes.Shape");
+			var conversion = Conversion.OfSamples("--javascript");
 
 			Assert.Equal(0, conversion.ExitCode);
-			Assert.Equal(new[] { "Samples/Shapes/Rectangle.js", "Samples/Shapes/Shape.js" }, conversion.Files);
+			Assert.Contains("Samples/Shapes/Counter_Step.js", conversion.Files);
+			Assert.Contains("Samples.Shapes.IShape.prototype = new System.CLIObject();", conversion.File("Samples/Shapes/IShape.js"));
 			Assert.Contains("Samples.Shapes.Rectangle.prototype.IShape_Area = function () {", conversion.File("Samples/Shapes/Rectangle.js"));
 		}
 

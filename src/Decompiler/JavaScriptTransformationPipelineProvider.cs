@@ -1,8 +1,10 @@
 using System;
 using System.Linq;
+using ICSharpCode.NRefactory.CSharp;
 using ICSharpCode.Decompiler.Ast.Transforms;
 using cil2as.Configuration;
 using cil2as.Decompiler.Transforms;
+using cil2as.Extensions;
 
 namespace cil2as.Decompiler
 {
@@ -45,7 +47,25 @@ namespace cil2as.Decompiler
 			return base.ActivateTransformationPipeline()
 				.Where(step => !ActionScriptOnlySteps.Contains(step.GetType()))
 				.Select(step => step is OrganizeImports ? Activate<FullyQualifyTypes>() : step)
+				.SelectMany(step => step is IntroduceCLIObjectBaseType ? new[] { step, Activate<IntroduceCLIObjectBaseTypeOfInterfaces>() } : new[] { step })
 				.ToArray();
+		}
+	}
+
+	/// <summary>
+	/// JavaScriptOutputVisitor writes every type, interfaces too, as a constructor function whose
+	/// prototype comes from its first class base: an interface gets System.CLIObject, as the
+	/// classes deriving from System.Object do.
+	/// </summary>
+	class IntroduceCLIObjectBaseTypeOfInterfaces : DepthFirstAstTransform
+	{
+		public override object VisitTypeDeclaration(TypeDeclaration typeDeclaration, object data)
+		{
+			if (typeDeclaration.ClassType != ClassType.Interface)
+				return null;
+			var baseType = ActionScriptAstNodeBuilder.AstTypeFor(new MappedTypeReference("System", "CLIObject", typeDeclaration.Definition().Module.TypeSystem.Object));
+			typeDeclaration.BaseTypes.Add(baseType);
+			return null;
 		}
 	}
 }
