@@ -20,6 +20,14 @@ namespace cil2as.Decompiler.Transforms
 			return null;
 		}
 
+		/// <summary>
+		/// Imports already name their type in full.
+		/// </summary>
+		public override object VisitUsingDeclaration(UsingDeclaration usingDeclaration, object data)
+		{
+			return null;
+		}
+
 		public override object VisitMemberType(MemberType memberType, object data)
 		{
 			// Nested member types are not expected at this stage; meeting one fails the
