@@ -28,6 +28,8 @@ namespace cil2as.Tests
 			Assert.Contains("switch (color) {", algorithms);
 			Assert.Contains("} catch (", algorithms);
 			Assert.Contains("return n > threshold;", algorithms);
+			Assert.Contains("return Type.ForClass(List$1);", algorithms);
+			Assert.Contains("return super.Maker_Make$1_T(seed, T);", conversion.File("Samples/Shapes/CopyMaker.as"));
 		}
 
 		[Fact]

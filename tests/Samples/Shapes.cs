@@ -60,6 +60,22 @@ namespace Samples.Shapes
 		}
 	}
 
+	public class Maker
+	{
+		public virtual T Make<T>(T seed)
+		{
+			return seed;
+		}
+	}
+
+	public class CopyMaker : Maker
+	{
+		public override T Make<T>(T seed)
+		{
+			return base.Make(seed);
+		}
+	}
+
 	public enum Color
 	{
 		Red,
@@ -171,6 +187,11 @@ namespace Samples.Shapes
 		public static T FirstOrNull<T>(List<T> items) where T : class
 		{
 			return items.Count > 0 ? items[0] : null;
+		}
+
+		public static Type ListType()
+		{
+			return typeof(List<>);
 		}
 
 		public static int CountPositive(List<int> numbers)

@@ -3,6 +3,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.NRefactory.PatternMatching;
 using Mono.Cecil;
 
 namespace ICSharpCode.Decompiler.Ast
@@ -33,7 +34,10 @@ namespace ICSharpCode.Decompiler.Ast
 					AddTypeArguments(invocation);
 				var arrayCreation = node as ArrayCreateExpression;
 				if (arrayCreation != null)
+				{
 					DropSize(arrayCreation);
+					AddArrayType(arrayCreation);
+				}
 				var field = node as FieldDeclaration;
 				if (field != null && field.Annotation<FieldDefinition>() != null && field.Variables.Count == 1)
 					field.Variables.Single().Name = field.Annotation<FieldDefinition>().Name;
@@ -43,17 +47,35 @@ namespace ICSharpCode.Decompiler.Ast
 				var type = node as TypeDeclaration;
 				if (type != null)
 					MoveStaticInitializers(type);
+				if (node is SimpleType)
+					WithoutUnboundTypeArguments(((SimpleType)node).TypeArguments);
 				var memberType = node as MemberType;
 				if (memberType != null && memberType.Annotation<TypeReference>() != null && !memberType.Annotation<TypeReference>().IsNested)
 					WithoutNamespace(memberType);
 				if (node is GotoDefaultStatement || node is GotoCaseStatement)
 					GotoLabel((Statement)node);
+				// 11 writes empty statements (;) where the old decompiler wrote nothing.
+				if (node is EmptyStatement && node.Parent is BlockStatement)
+					node.Remove();
+				else if (node is EmptyStatement)
+					node.ReplaceWith(new BlockStatement());
 				// 11 adds forwarding methods of its own (bool IEnumerator.MoveNext() { return this.MoveNext(); }
 				// where the implementing method has another name); they have no definition in the module.
 				if (node is MethodDeclaration && node.Parent is TypeDeclaration && node.Annotation<MethodDefinition>() == null)
 					node.Remove();
 			}
 			return root;
+		}
+
+		/// <summary>
+		/// An unbound generic type, as in typeof(List&lt;&gt;), is the generic type alone, without
+		/// the empty type arguments 11 writes.
+		/// </summary>
+		static void WithoutUnboundTypeArguments(AstNodeCollection<AstType> typeArguments)
+		{
+			if (typeArguments.Count > 0 && typeArguments.All(a => a is SimpleType && ((SimpleType)a).Identifier == "" && a.Annotation<TypeReference>() == null))
+				foreach (var typeArgument in typeArguments.ToList())
+					typeArgument.Remove();
 		}
 
 		/// <summary>
@@ -79,15 +101,14 @@ namespace ICSharpCode.Decompiler.Ast
 		static void GotoLabel(Statement jump)
 		{
 			var gotoCase = jump as GotoCaseStatement;
-			var value = gotoCase == null ? null : ((PrimitiveExpression)gotoCase.LabelExpression).Value;
 			var switchStatement = jump.Ancestors.OfType<SwitchStatement>().First();
 			var section = switchStatement.SwitchSections
-				.First(s => s.CaseLabels.Any(l => gotoCase == null ? l.Expression.IsNull : l.Expression is PrimitiveExpression && Equals(((PrimitiveExpression)l.Expression).Value, value)));
+				.First(s => s.CaseLabels.Any(l => gotoCase == null ? l.Expression.IsNull : l.Expression.IsMatch(gotoCase.LabelExpression)));
 			var label = section.Statements.FirstOrDefault() as LabelStatement;
 			if (label == null)
 			{
 				var switchNumber = jump.Ancestors.Last().Descendants.OfType<SwitchStatement>().ToList().IndexOf(switchStatement);
-				label = new LabelStatement { Label = "switch" + switchNumber + "_" + (gotoCase == null ? "default" : value) };
+				label = new LabelStatement { Label = "switch" + switchNumber + "_section" + switchStatement.SwitchSections.ToList().IndexOf(section) };
 				section.Statements.InsertBefore(section.Statements.First(), label);
 			}
 			jump.ReplaceWith(new GotoStatement(label.Label));
@@ -131,6 +152,19 @@ namespace ICSharpCode.Decompiler.Ast
 				arrayCreation.AdditionalArraySpecifiers.Add(specifier);
 			else
 				arrayCreation.AdditionalArraySpecifiers.InsertBefore(arrayCreation.AdditionalArraySpecifiers.First(), specifier);
+		}
+
+		/// <summary>An array created in an attribute argument has its type too, as every other expression.</summary>
+		static void AddArrayType(ArrayCreateExpression arrayCreation)
+		{
+			var type = arrayCreation.Type.Annotation<TypeReference>();
+			if (type == null || arrayCreation.Annotation<TypeInformation>() != null)
+				return;
+			var ranks = (arrayCreation.Arguments.Count > 0 ? new[] { arrayCreation.Arguments.Count } : new int[0])
+				.Concat(arrayCreation.AdditionalArraySpecifiers.Select(s => s.Dimensions));
+			foreach (var rank in ranks.Reverse())
+				type = new Mono.Cecil.ArrayType(type, rank);
+			arrayCreation.AddAnnotation(new TypeInformation(type));
 		}
 
 		/// <summary>Leading assignments to static fields in the static constructor become field initializers.</summary>

@@ -266,7 +266,7 @@ namespace cil2as.Decompiler.Transforms.Generics
             // Zip pairs parameters by position and stops at the shorter list. Parameters appended
             // for type arguments therefore get no entry when the original method has fewer
             // parameters.
-            _originalParameterTypeLookup = methodDeclaration.Parameters
+            _originalParameterTypeLookup = methodDeclaration.Parameters.Take(originalMethod.Parameters.Count)
                 .Select(p => p.MandatoryDefinition())
                 .Zip(originalMethod.ParameterTypes(), Tuple.Create)
                 .ToDictionary(t => t.Item1, t => t.Item2);
