@@ -76,6 +76,23 @@ namespace Samples.Shapes
 		}
 	}
 
+	public class Cache<T>
+	{
+		private static readonly List<T> shared = new List<T>();
+
+		public Entry<int> First()
+		{
+			Entry<int> entry = new Entry<int>();
+			entry.Value = shared.Count;
+			return entry;
+		}
+
+		public class Entry<U>
+		{
+			public U Value;
+		}
+	}
+
 	public enum Color
 	{
 		Red,

@@ -212,8 +212,23 @@ namespace ICSharpCode.Decompiler.Ast
 			{
 				// As the old decompiler did, a generic instance's node carries the generic type (its arguments are child nodes).
 				var type = engine.TypeReference(result.Type);
-				if (type is GenericInstanceType)
-					type = ((GenericInstanceType)type).ElementType;
+				var instance = type as GenericInstanceType;
+				if (instance != null)
+				{
+					type = instance.ElementType;
+					// A nested type of a generic type, which 11 writes by its short name inside the outer
+					// type, has the outer type's arguments too (Outer`1/Inner`1 takes two).
+					var simpleType = copy as SimpleType;
+					if (simpleType != null && simpleType.TypeArguments.Count < instance.GenericArguments.Count)
+					{
+						var own = simpleType.TypeArguments.ToList();
+						foreach (var argument in own)
+							argument.Remove();
+						foreach (var argument in instance.GenericArguments.Take(instance.GenericArguments.Count - own.Count))
+							simpleType.TypeArguments.Add(Shapes.AstTypeFor(argument));
+						simpleType.TypeArguments.AddRange(own);
+					}
+				}
 				if (type != null)
 					copy.AddAnnotation(type);
 			}

@@ -179,7 +179,7 @@ namespace ICSharpCode.Decompiler.Ast
 				var assignment = statement is ExpressionStatement ? ((ExpressionStatement)statement).Expression as AssignmentExpression : null;
 				var field = assignment == null || assignment.Operator != AssignmentOperatorType.Assign ? null : assignment.Left.Annotation<FieldReference>();
 				var declaration = field == null ? null : type.Members.OfType<FieldDeclaration>()
-					.FirstOrDefault(f => f.Annotation<FieldDefinition>() == field && f.Variables.Count == 1 && f.Variables.Single().Initializer.IsNull);
+					.FirstOrDefault(f => f.Annotation<FieldDefinition>() == field.Resolve() && f.Variables.Count == 1 && f.Variables.Single().Initializer.IsNull);
 				if (declaration == null)
 					break;
 				var value = assignment.Right;
