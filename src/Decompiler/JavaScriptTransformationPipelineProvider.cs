@@ -63,8 +63,7 @@ namespace cil2as.Decompiler
 		{
 			if (typeDeclaration.ClassType != ClassType.Interface)
 				return null;
-			var baseType = ActionScriptAstNodeBuilder.AstTypeFor(new MappedTypeReference("System", "CLIObject", typeDeclaration.Definition().Module.TypeSystem.Object));
-			typeDeclaration.BaseTypes.Add(baseType);
+			IntroduceCLIObjectBaseType.InsertCLIObjectBaseType(typeDeclaration, typeDeclaration.Definition().Module.TypeSystem.Object);
 			return null;
 		}
 	}

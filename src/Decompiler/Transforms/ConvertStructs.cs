@@ -1,4 +1,3 @@
-using System.Linq;
 using ICSharpCode.NRefactory.CSharp;
 using cil2as.Extensions;
 
@@ -16,10 +15,7 @@ namespace cil2as.Decompiler.Transforms
 			if (typeDeclaration.ClassType == ClassType.Struct)
 			{
 				typeDeclaration.ClassType = ClassType.Class;
-				var baseTypes = typeDeclaration.BaseTypes;
-				var baseType = ActionScriptAstNodeBuilder.AstTypeFor(new MappedTypeReference("System", "CLIObject", typeDeclaration.Definition().BaseType));
-				if (baseTypes.Count > 0) baseTypes.InsertBefore(baseTypes.First(), baseType);
-				else baseTypes.Add(baseType);
+				IntroduceCLIObjectBaseType.InsertCLIObjectBaseType(typeDeclaration, typeDeclaration.Definition().BaseType);
 			}
 			return base.VisitTypeDeclaration(typeDeclaration, data);
 		}

@@ -26,6 +26,15 @@ namespace cil2as.Decompiler.Transforms
 			if (baseTypeDefinition.FullName != "System.Object")
 				return null;
 		
+			InsertCLIObjectBaseType(typeDeclaration, baseTypeDefinition);
+			return null;
+		}
+
+		/// <summary>
+		/// Also gives the structs (ConvertStructs) and, in JavaScript, the interfaces their base.
+		/// </summary>
+		internal static void InsertCLIObjectBaseType(TypeDeclaration typeDeclaration, TypeReference baseTypeDefinition)
+		{
 			var baseType = ActionScriptAstNodeBuilder.AstTypeFor(new MappedTypeReference("System", "CLIObject", baseTypeDefinition));
 			var baseTypes = typeDeclaration.BaseTypes;
 			
@@ -33,8 +42,6 @@ namespace cil2as.Decompiler.Transforms
 			// listed first.
 			if (baseTypes.Count > 0) baseTypes.InsertBefore(baseTypes.First(), baseType);
 			else baseTypes.Add(baseType);
-			
-			return null;
 		}
 	}
 }
