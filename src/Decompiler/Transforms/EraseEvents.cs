@@ -44,7 +44,7 @@ namespace cil2as.Decompiler.Transforms
 			};
 			var backingField = definition != null ? definition.DeclaringType.Fields.FirstOrDefault(f => f.Name == definition.Name) : null;
 			if (backingField != null)
-				field.AddAnnotation(backingField);
+				field.AddAnnotation(KeptReferenceTo(backingField));
 			field.Variables.AddRange(eventDeclaration.Variables.DetachAll().ToList());
 			eventDeclaration.ReplaceWith(field);
 			return null;
@@ -61,9 +61,14 @@ namespace cil2as.Decompiler.Transforms
 			if (field != null && field.DeclaringType.Events.Any(e => e.Name == field.Name))
 			{
 				fieldDeclaration.RemoveAnnotations<FieldDefinition>();
-				fieldDeclaration.AddAnnotation(new FieldReference(field.Name, field.FieldType, field.DeclaringType));
+				fieldDeclaration.AddAnnotation(KeptReferenceTo(field));
 			}
 			return base.VisitFieldDeclaration(fieldDeclaration, data);
+		}
+
+		static FieldReference KeptReferenceTo(FieldDefinition backingField)
+		{
+			return new FieldReference(backingField.Name, backingField.FieldType, backingField.DeclaringType);
 		}
 
 		/// <summary>
