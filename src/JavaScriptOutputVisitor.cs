@@ -30,8 +30,8 @@ namespace cil2as
 		{
 			var packageDeclaration = typeDeclaration.NamespaceDeclaration();
 
-			// The first base type that resolves to a non-interface is taken as the parent; First
-			// throws if there is none.
+			// The first base type that resolves to a non-interface is taken as the parent; a type
+			// with none (System.CLIObject) derives from Object.
 			var parent = BaseTypeOf(typeDeclaration);
 			
 			if (!string.IsNullOrEmpty(packageDeclaration.Name))
@@ -48,11 +48,11 @@ namespace cil2as
 			WriteType(parent);
 			WriteLine("();");
 
-			// The constructor is set to the parent type rather than this type, as written.
+			// The constructor is the type itself.
 			Write(PrototypeOf(typeDeclaration));
 			Write(".constructor");
 			Write(" = ");
-			WriteType(parent);
+			Write(FullNameOf(typeDeclaration));
 			WriteLine(";");
 
 			// base points at the parent's prototype so that code can reach overridden members.
@@ -78,7 +78,7 @@ namespace cil2as
 				})
 				.Where(t => t.TypeRef != null && !t.TypeRef.CheckedResolve().IsInterface)
 				.Select(t => t.AstType)
-				.First();
+				.FirstOrDefault() ?? new SimpleType("Object");
 		}
 
 		private static string PrototypeOf(TypeDeclaration typeDeclaration)

@@ -29,6 +29,10 @@ namespace cil2as.Tests
 				.File("Samples/Steps/Square.js");
 			Assert.Contains("this.Square$sides$ = new Array(4);", arrays);
 			Assert.Contains("var array = [1, 2];", arrays);
+
+			// A type left without a class base derives from Object.
+			var root = Conversion.OfSamples("--javascript", "--types:Samples.Steps.Lamp", "--disable-transforms:IntroduceCLIObjectBaseType,IntroduceReflectionType");
+			Assert.Contains("Samples.Steps.Lamp.prototype = new Object();", root.File("Samples/Steps/Lamp.js"));
 		}
 	}
 }

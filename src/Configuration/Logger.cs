@@ -43,7 +43,7 @@ namespace cil2as.Configuration
 			// without a file and line suffix.
 			var location = ClosestSourceLocationFor(sourceNode);
 			if (location != null)
-				WriteLine(format + string.Format(" {0}({1}) ", location.FileName, location.LineNumber), args);
+				WriteLine(format + string.Format(" {0}({1}) ", location.FileName, location.LineNumber).Replace("{", "{{").Replace("}", "}}"), args);
 			else
 				WriteLine(format, args);
 		}
