@@ -32,11 +32,10 @@ namespace cil2as.Decompiler.Transforms
 			base.VisitArrayCreateExpression(arrayObjectCreateExpression, data);
 			if (!arrayObjectCreateExpression.Initializer.IsNull)
 			{
-				// A multidimensional array with a primitive element type is flattened into one
-				// element list plus a list of dimension lengths; other multidimensional arrays go
-				// through the plain element-list helper.
+				// A multidimensional array is flattened into one element list plus a list of
+				// dimension lengths, whatever its element type.
 				if (IsMultidimensionalArray(arrayObjectCreateExpression))
-					arrayObjectCreateExpression.ReplaceWith(!ElementTypeOf(arrayObjectCreateExpression).IsPrimitive ? NewArrayWithInitializer(arrayObjectCreateExpression) : NewFlattenedMultidimArrayWithInitializer(arrayObjectCreateExpression));
+					arrayObjectCreateExpression.ReplaceWith(NewFlattenedMultidimArrayWithInitializer(arrayObjectCreateExpression));
 				else
 					arrayObjectCreateExpression.ReplaceWith(NewArrayWithInitializer(arrayObjectCreateExpression));
 				return null;
