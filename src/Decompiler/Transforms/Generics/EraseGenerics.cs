@@ -64,12 +64,13 @@ namespace cil2as.Decompiler.Transforms.Generics
 				return base.VisitInvocationExpression(invocationExpression, data);
 
 			// Type arguments are appended before the arguments are visited, so the appended typeof
-			// expressions are visited too. The return cast and the argument casts come after, so
-			// they wrap the already rewritten call.
+			// expressions are visited too. The argument casts and then the return cast come after,
+			// so they wrap the already rewritten call; the return cast replaces the call by a copy,
+			// so the argument casts must already be in it.
 			EraseGenericMethodInvocation(invocationExpression, method);
 			base.VisitInvocationExpression(invocationExpression, data);
-			EraseReturnTypeOf(invocationExpression, method);
 			IntroduceCastForArgumentsOfGenericType(invocationExpression, method);
+			EraseReturnTypeOf(invocationExpression, method);
 			
 			return null;
 		}
@@ -450,7 +451,7 @@ namespace cil2as.Decompiler.Transforms.Generics
 			var originalReturnType = OriginalReturnTypeFor(memberReferenceExpression);
 			// Only properties whose original getter return type mentions a generic parameter are
 			// cast. When no original method is known, the cast still proceeds from the inferred
-			// type.
+			// type, which then stands for the original type too.
 			if (originalReturnType != null && !ReferencesGenericParameter(originalReturnType))
 				return;
 
@@ -458,7 +459,7 @@ namespace cil2as.Decompiler.Transforms.Generics
 			if (erasedReturnType == null)
 				return;
 
-			ReplaceByCastToErasedType(memberReferenceExpression, originalReturnType, erasedReturnType);	
+			ReplaceByCastToErasedType(memberReferenceExpression, originalReturnType ?? erasedReturnType, erasedReturnType);	
 		}
 
 		private static TypeReference OriginalReturnTypeFor(Expression memberReferenceExpression)
