@@ -54,9 +54,9 @@ namespace cil2as.Decompiler.Transforms
             var typeArg = composedType.BaseType.MandatoryTypeReference();
             
 			var nullableType = AstTypeFor(_nullableTypeDefinition.InstantiateGenericType(new[] { typeArg }));
-            // When array specifiers are present, only one array level is added around the Nullable
-            // instance.
-            composedType.ReplaceWith((composedType.ArraySpecifiers.Count > 0) ? nullableType.MakeArrayType() : nullableType);
+            // Each array specifier is put back around the Nullable instance, with its rank and in
+            // its order (MakeArrayType adds the outermost level, hence the reversed walk).
+            composedType.ReplaceWith(composedType.ArraySpecifiers.Reverse().Aggregate(nullableType, (t, s) => t.MakeArrayType(s.Dimensions)));
 			return null;
 		}
 
