@@ -61,6 +61,8 @@ namespace cil2as.Tests
 			Assert.Contains("return $$genericInstanceType.GetGenericArgument(T);", box);
 			Assert.Contains("return $$genericInstanceType.GetGenericArgument(T)._Type_IsInstanceOfType_Object(o);", box);
 			Assert.Contains("Type.ForClass(Names), Type.ForClass(int).MakeArrayType(), Type.ForClass(Box$1).MakeGenericType(Type.ForClass(String)), Type.ForClass(int).MakeArrayType(2))", Names);
+			// The argument keeps its cast to the parameter type when the result is cast too.
+			Assert.Contains("return (Names_Read$1_Names(Names(item), Type.ForClass(String)) as String).length;", Names);
 		}
 
 		[Fact]
@@ -71,6 +73,7 @@ namespace cil2as.Tests
 			Assert.DoesNotContain(" as T", box);
 			Assert.Contains("this.Names$total$ = this.Names$total$ + x;\n\t\t\tthis.Names$total$ = this.Names$total$ << 1;", Names);
 			Assert.Contains("grid.CLIArray_GetValue_Vector$1(Vector.<int>([0, 1]))", Names);
+			Assert.Contains("CLIArrayFactory.NewArrayWithDimensionsAndElements(Type.ForClass(String), [2, 2], [\"a\", \"b\", \"c\", \"d\"])", Names);
 		}
 	}
 }

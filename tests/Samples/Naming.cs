@@ -106,6 +106,22 @@ namespace Samples.Naming
 			return grid[0, 1];
 		}
 
+		public string Corner()
+		{
+			string[,] corners = { { "a", "b" }, { "c", "d" } };
+			return corners[1, 0];
+		}
+
+		public static U Read<U>(Names from)
+		{
+			return default(U);
+		}
+
+		public static int Count<T>(T item) where T : Names
+		{
+			return Read<string>(item).Length;
+		}
+
 		public override string ToString()
 		{
 			return "names";
