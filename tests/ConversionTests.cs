@@ -102,6 +102,11 @@ namespace cil2as.Tests
 			var calculator = conversion.File("Samples/Auto/Calculator.as");
 			Assert.Contains("public function Twice(x: int): int", calculator);
 			Assert.DoesNotContain("$Type", calculator);
+
+			// The later steps take the nested types and the bare rethrows that are left.
+			var left = Conversion.OfSamples("--types:Samples.Shapes.Counter,Samples.Shapes.Counter/Step,Samples.Steps.Lamp", "--disable-transforms:EraseNestedTypes,ReplaceRethrowWithExplicitThrow");
+			Assert.Contains("import System.Threading.Interlocked;", left.File("Samples/Shapes/Counter.as"));
+			Assert.Contains("throw ;", left.File("Samples/Steps/Lamp.as"));
 		}
 
 		[Fact]

@@ -43,6 +43,19 @@ namespace Samples.Steps
 		{
 			return values.Length * size + unit;
 		}
+
+		public static void Retry(Counter counter)
+		{
+			try
+			{
+				Double(counter);
+			}
+			catch (InvalidOperationException e)
+			{
+				counter.Count = e.Message.Length;
+				throw;
+			}
+		}
 	}
 
 	public interface ISwitch

@@ -14,8 +14,9 @@ namespace cil2as.Decompiler.Transforms
         public override object VisitThrowStatement(ThrowStatement throwStatement, object data)
         {
             base.VisitThrowStatement(throwStatement, data);
-            // Native Error objects already carry a stack trace, so they are thrown unchanged.
-            if (PrimitiveErrorPattern.IsMatch(throwStatement.Expression))
+            // Native Error objects already carry a stack trace, so they are thrown unchanged, as is
+            // a rethrow with no expression.
+            if (throwStatement.Expression.IsNull || PrimitiveErrorPattern.IsMatch(throwStatement.Expression))
                 return null;
             // Children are visited first, so nested throws are rewritten before this one.
             throwStatement.Expression.ReplaceWith(throwStatement.Expression.Clone().Invoke("WithStackTrace"));

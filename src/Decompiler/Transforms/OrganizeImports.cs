@@ -60,6 +60,7 @@ namespace cil2as.Decompiler.Transforms
 
 		public override object VisitTypeDeclaration(TypeDeclaration typeDeclaration, object data)
 		{
+			var enclosingTypeDefinition = _currentTypeDefinition;
 			_currentTypeDefinition = typeDeclaration.Definition();
 			try
 			{
@@ -67,9 +68,9 @@ namespace cil2as.Decompiler.Transforms
 			}
 			finally
 			{
-				// Cleared even on failure, so a later type never resolves member names against a
-				// stale definition.
-				_currentTypeDefinition = null;
+				// Restored even on failure, so the members after a nested type, and a later type,
+				// never resolve member names against a stale definition.
+				_currentTypeDefinition = enclosingTypeDefinition;
 			}
 			return null;
 		}
