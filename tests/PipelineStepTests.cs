@@ -101,5 +101,14 @@ namespace cil2as.Tests
 			Assert.Contains("Lamp_Measure_CLIArray_Int64_Char(values: CLIArray, size: Number, unit: int): Number {", lamp);
 			Assert.Contains("public function Lamp_IsRed(): Boolean {", lamp);
 		}
+
+		[Fact]
+		public void ReplaceStringIndexerReadsCharacterCodesAlsoInsideOtherIndexers()
+		{
+			var lamp = Conversion.OfSamples("--types:Samples.Steps.Lamp").File("Samples/Steps/Lamp.as");
+
+			Assert.Contains("return codes.elements[text.charCodeAt(0) as uint] as int;", lamp);
+		}
+
 	}
 }

@@ -44,6 +44,11 @@ namespace Samples.Steps
 			return values.Length * size + unit;
 		}
 
+		public static int Code(int[] codes, string text)
+		{
+			return codes[text[0]];
+		}
+
 		public static void Retry(Counter counter)
 		{
 			try

@@ -12,6 +12,9 @@ namespace cil2as.Decompiler.Transforms
 	{
 		public override object VisitIndexerExpression(IndexerExpression indexerExpression, object data)
 		{
+			// Children are visited first, so a string indexer in the target or the arguments is
+			// replaced too.
+			base.VisitIndexerExpression(indexerExpression, data);
 			var method = indexerExpression.Annotation<PropertyDefinition>();
 			if (method == null) return null;
 			// Only the Chars indexer on System.String is matched; other indexers are left alone.
