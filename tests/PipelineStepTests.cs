@@ -110,5 +110,14 @@ namespace cil2as.Tests
 			Assert.Contains("return codes.elements[text.charCodeAt(0) as uint] as int;", lamp);
 		}
 
+		[Fact]
+		public void PreserveIntegerMathSemanticsTruncatesQuotientsTowardZero()
+		{
+			var lamp = Conversion.OfSamples("--types:Samples.Steps.Lamp").File("Samples/Steps/Lamp.as");
+
+			// A negative 64-bit quotient is rounded up; each int division in a chain is truncated.
+			Assert.Contains("return (function($q: Number): Number {\n\t\t\t\treturn $q < 0 ? Math.ceil($q) : Math.floor($q);\n\t\t\t}\n\t\t\t)(total / parts);", lamp);
+			Assert.Contains("return int(int(count / size) / 3);", lamp);
+		}
 	}
 }

@@ -44,6 +44,16 @@ namespace Samples.Steps
 			return values.Length * size + unit;
 		}
 
+		public static long Share(long total, long parts)
+		{
+			return total / parts;
+		}
+
+		public static int Third(int count, int size)
+		{
+			return count / size / 3;
+		}
+
 		public static int Code(int[] codes, string text)
 		{
 			return codes[text[0]];

@@ -37,16 +37,27 @@ namespace cil2as.Decompiler.Transforms
 			var type = _typeInference.TypeOf(binaryOperatorExpression);
 			if (type == null || !type.IsIntegerType())
 				return;
-			var expression = new BinaryOperatorExpression(binaryOperatorExpression.Left.Detach(), binaryOperatorExpression.Operator, binaryOperatorExpression.Right.Detach());
+			var expression = new BinaryOperatorExpression(binaryOperatorExpression.Left.Detach(), binaryOperatorExpression.Operator, binaryOperatorExpression.Right.Detach()).WithTypeInformation(type);
 			// 64-bit integers are held as doubles, so Math.floor is used instead of a cast; for
-			// example 7 / 2 becomes Math.floor(7 / 2) = 3. Math.floor rounds negative results
-			// down, e.g. -7 / 2 gives -4, while C# gives -3.
-			binaryOperatorExpression.ReplaceWith(Is64BitIntegerToConvertedDouble(type) ? (Expression) MathFloor(expression) : expression.CastTo(type));
+			// example 7 / 2 becomes Math.floor(7 / 2) = 3. A signed quotient is truncated toward
+			// zero as in C#, so -7 / 2 gives -3 and not the -4 of Math.floor.
+			binaryOperatorExpression.ReplaceWith(Is64BitIntegerToConvertedDouble(type) ? (type.MetadataType == MetadataType.Int64 ? TruncateTowardZero(expression, type) : MathFloor(expression)) : expression.CastTo(type));
 		}
 
 		static InvocationExpression MathFloor(Expression expression)
 		{
 			return ((Expression) ExpressionExtensions.ToIdentifier("Math")).Member("floor").Invoke(expression);
+		}
+
+		/// <summary>
+		/// (function($q: Number): Number { return $q < 0 ? Math.ceil($q) : Math.floor($q); })(expression),
+		/// so the quotient is worked out once.
+		/// </summary>
+		static Expression TruncateTowardZero(Expression expression, TypeReference type)
+		{
+			var quotient = ExpressionExtensions.ToIdentifier("$q");
+			var body = new BlockStatement { quotient.LessThan(0.ToExpression()).Conditional(((Expression) ExpressionExtensions.ToIdentifier("Math")).Member("ceil").Invoke(quotient.Clone()), MathFloor(quotient.Clone())).Return() };
+			return new AnonymousMethodExpression(body, new ParameterDeclaration(ActionScriptAstNodeBuilder.AstTypeFor(type), "$q")).CastTo(type).Invoke(expression);
 		}
 
 		private static bool Is64BitIntegerToConvertedDouble(TypeReference type)
