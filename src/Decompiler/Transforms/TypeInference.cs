@@ -199,12 +199,11 @@ namespace cil2as.Decompiler.Transforms
 
 			public TypeReference VisitIndexerExpression(IndexerExpression indexerExpression, object data)
 			{
-				// Any array target yields Object from the target's own module type system,
-				// whatever the element type. Non-array targets and targets of unknown type yield
-				// null.
+				// An array target yields its element type. Non-array targets and targets of
+				// unknown type yield null.
 				var targetTypeRef = TypeOf(indexerExpression.Target);
 				if (targetTypeRef is ArrayType)
-					return targetTypeRef.Module.TypeSystem.Object;
+					return ((ArrayType) targetTypeRef).ElementType;
 
 				return null;
 			}
