@@ -43,6 +43,9 @@ namespace cil2as.Tests
 			Assert.Contains("public class SpecialItem extends Item {", special);
 			Assert.Contains("override public function Deserialize(reader: SerializedStateReader): void {\n\t\t\tsuper.Deserialize(reader);", special);
 			Assert.Contains("this.SpecialItem$Data$ = CLIByteArray.TakeOwnership(reader.ReadByteArray());\n\t\t\treader.Align();", special);
+			// A list of bytes is read element by element, as it is written.
+			Assert.Contains("this.SpecialItem$Levels$ = reader.ReadList(new List$1.<int>(", special);
+			Assert.Contains(".List$1_Constructor(), reader.ReadByte);\n\t\t\treader.Align();", special);
 			Assert.Contains("public class Item extends CLIObject implements IDeserializable {", conversion.File("Samples/Serialization/Item.as"));
 			var behaviour = conversion.File("Samples/Serialization/Behaviour.as");
 			Assert.Contains("implements IDeserializable", behaviour);

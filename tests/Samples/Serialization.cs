@@ -40,6 +40,7 @@ namespace Samples.Serialization
 	public class SpecialItem : Item
 	{
 		public byte[] Data;
+		public List<byte> Levels;
 	}
 
 	[Serializable]

@@ -251,7 +251,7 @@ namespace cil2as.Decompiler.Transforms
 						if (ShouldCollectionCodePathsUseIDeserializable (elementType))
 								return ReadIdeserializableCollectionInvocation (elementType, readerRef, collectionType);
 
-						if (IsByteArray(elementType))
+						if (collectionType == "Array" && IsByteArray(elementType))
 								return ReadByteArrayInvocation (readerRef);
 
 						return readerRef.Invoke ("Read" + collectionType, readerRef.Clone().Member(ReaderMethodNameFor(elementType)) );
