@@ -66,5 +66,13 @@ namespace cil2as.Tests
 			Assert.Contains("public static const SizeOf: int = 8;", packed);
 			Assert.DoesNotContain("IMarshallable", conversion.File("Samples/Serialization/Unpacked.as"));
 		}
+
+		[Fact]
+		public void ExternMethodsReleaseTheDataBlockOfTheirArgumentsBeforeReturning()
+		{
+			var behaviour = Conversion.OfSamples(Types).File("Samples/Serialization/Behaviour.as");
+
+			Assert.Contains("UnityNative.Behaviour_CUSTOM_Find(argsPtr);\n\t\t\tUnityNative.ReleaseStorageForDataBlock(dataPtr);\n\t\t\treturn UnityNative.marshallmap.getObjectWithId(UnityNative.r_g0);", behaviour);
+		}
 	}
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 
 // The engine types the serialization rules know by full name.
 namespace UnityEngine
@@ -58,6 +59,9 @@ namespace Samples.Serialization
 	public class Behaviour : UnityEngine.MonoBehaviour
 	{
 		public Item[] Items;
+
+		[MethodImpl(MethodImplOptions.InternalCall)]
+		public static extern Behaviour Find(string name);
 	}
 
 	public class Plain

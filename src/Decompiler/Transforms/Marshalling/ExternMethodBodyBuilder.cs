@@ -169,7 +169,7 @@ namespace cil2as.Decompiler.Transforms.Marshalling
                 case MetadataType.Object:
                     // Class and object results come back as an id that is looked up in the object
                     // map.
-                    PostInvocationSegment(ReturnFromObMap());
+                    _returnSegment.Add(ReturnFromObMap());
                     break;
 
                 case MetadataType.UInt32:
