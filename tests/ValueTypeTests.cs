@@ -30,6 +30,8 @@ namespace cil2as.Tests
 			Assert.Contains("Calls_Read_Vec(Vec.cil2as_FromPool().Constructor_Int32_Int32(1, 2))", calls);
 			Assert.Contains("this.Calls$Kept$.cil2as_Assign(Vec.cil2as_FromPool().Constructor_Int32_Int32(3, 4));", calls);
 			Assert.Contains("return new Vec().Constructor_Int32_Int32(5, 6);", calls);
+			// A kept constructor's arguments stay with the creation.
+			Assert.Contains("Calls_Width_Cell(new Cell(7))", calls);
 			var vec = conversion.File("Samples/ValueTypes/Vec.as");
 			Assert.Contains("public static function cil2as_FromPool(): Vec {", vec);
 			Assert.Contains("return cil2as_Pool.cil2as_Assign(cil2as_PoolDefaultValue);", vec);

@@ -23,6 +23,17 @@ namespace Samples.ValueTypes
 		}
 	}
 
+	public struct Cell
+	{
+		public int X;
+
+		[Samples.Naming.NotRenamed]
+		public Cell(int x)
+		{
+			X = x;
+		}
+	}
+
 	public enum Kind
 	{
 		First = 1,
@@ -62,6 +73,11 @@ namespace Samples.ValueTypes
 			return new Vec(5, 6);
 		}
 
+		public static int Width(Cell c)
+		{
+			return c.X;
+		}
+
 		public static T Same<T>(T t)
 		{
 			return t;
@@ -75,6 +91,7 @@ namespace Samples.ValueTypes
 			O = v;
 			V = Same(v);
 			Kept = new Vec(3, 4);
+			Width(new Cell(7));
 			return Read(v) + Read(new Vec(1, 2));
 		}
 	}

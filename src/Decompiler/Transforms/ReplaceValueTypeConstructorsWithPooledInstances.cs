@@ -32,9 +32,10 @@ namespace cil2as.Decompiler.Transforms
 			// Static getters are excluded, since their returned value goes to callers outside the
 			// frame.
 			if (IsInStaticPropertyAccessor(objectCreateExpression)) return null;
+			// A pooled instance holds only the default value, so a creation that passes arguments
+			// (a kept [NotRenamed] constructor) or has an initializer stays as it is.
+			if (objectCreateExpression.Arguments.Count > 0 || !objectCreateExpression.Initializer.IsNull) return null;
 
-			// The pooled instance takes the place of the whole creation expression, including its
-			// arguments and initializer.
 			objectCreateExpression.ReplaceWith(InstanceFromPool(type));
 			return null;
 		}
