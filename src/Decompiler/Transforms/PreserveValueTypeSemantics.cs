@@ -93,9 +93,11 @@ namespace cil2as.Decompiler.Transforms
 
             if (IsPropertySetter(assignment))
             {
-                // A setter is handled like a call whose single argument is the right-hand side,
-                // and no Assign is generated for it.
-                PreserveSemanticsForInvocationAndSetter(new[] {assignment.Right}, assignment.Left.Annotation<MethodReference>());
+                // A setter is handled like a call whose arguments are the index arguments, if any,
+                // followed by the right-hand side, and no Assign is generated for it.
+                var indexer = assignment.Left as IndexerExpression;
+                var indexArguments = indexer != null ? indexer.Arguments : Enumerable.Empty<Expression>();
+                PreserveSemanticsForInvocationAndSetter(indexArguments.Concat(new[] {assignment.Right}), assignment.Left.Annotation<MethodReference>());
                 return null;
             }
 
