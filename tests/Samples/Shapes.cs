@@ -192,6 +192,18 @@ namespace Samples.Shapes
 			}
 		}
 
+		public static int ParseOrThrow(string text)
+		{
+			try
+			{
+				return int.Parse(text);
+			}
+			catch (FormatException)
+			{
+				throw;
+			}
+		}
+
 		public static List<T> Filter<T>(List<T> items, Predicate<T> keep)
 		{
 			List<T> result = new List<T>();

@@ -19,7 +19,9 @@ namespace cil2as.Decompiler.Transforms
 			// A bare throw outside any catch clause is left as it is.
 			if (enclosingCatch == null) return null;
 
-			// This assumes the catch clause declares a variable name.
+			// A clause that declares only a type is given a variable to throw.
+			if (string.IsNullOrEmpty(enclosingCatch.VariableName))
+				enclosingCatch.VariableName = throwStatement.Enclosing<EntityDeclaration>().UniqueName();
 			throwStatement.Expression = enclosingCatch.VariableName.ToIdentifier();
 			return null;
 		}
