@@ -52,6 +52,8 @@ namespace cil2as.Tests
 			Assert.Single(Regex.Matches(adder, @"var \$this: Names = this;"));
 			Assert.Contains("return $this.Names$total$ + x;", adder);
 			Assert.Contains("return $this.Names$total$;", Names);
+			// An anonymous method with unused parameters keeps no "this", within a chain of members too.
+			Assert.Contains("Names$total$ = int(Names$level$.value);", Names);
 		}
 
 		[Fact]

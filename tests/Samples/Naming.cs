@@ -99,6 +99,11 @@ namespace Samples.Naming
 			return () => a() + b();
 		}
 
+		public EventHandler Resetter()
+		{
+			return delegate { total = (int)level; };
+		}
+
 		public int Add(int x, int[,] grid)
 		{
 			total += x;

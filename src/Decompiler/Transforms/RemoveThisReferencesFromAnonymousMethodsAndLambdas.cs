@@ -29,6 +29,8 @@ namespace cil2as.Decompiler.Transforms
 			{
 				if (memberReferenceExpression.Target is ThisReferenceExpression)
 					memberReferenceExpression.ReplaceWith(memberReferenceExpression.MemberName.ToIdentifier());
+				else
+					base.VisitMemberReferenceExpression(memberReferenceExpression, data);
 				return null;
 			}
 		}
