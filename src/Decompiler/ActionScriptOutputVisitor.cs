@@ -59,7 +59,7 @@ namespace cil2as.Decompiler
 
         private void WriteConst(VariableInitializer variable, AstType type)
         {
-            WriteDeclaration("const ", variable.Name, type);
+            WriteDeclaration("const ", NameFor(variable), type);
             WriteInitializer(variable);
         }
 
