@@ -44,8 +44,9 @@ namespace cil2as.Decompiler.Transforms
 
 		public override object VisitNamespaceDeclaration(NamespaceDeclaration namespaceDeclaration, object data)
 		{
-			// Import needs the enclosing namespace to insert into; the field is cleared on exit so
-			// an Import outside any namespace is reported as an error.
+			// Import needs the enclosing namespace to insert into; the outer one is restored on exit
+			// so an Import outside any namespace is reported as an error.
+			var outerNamespaceDeclaration = _currentNamespaceDeclaration;
 			_currentNamespaceDeclaration = namespaceDeclaration;
 			try
 			{
@@ -53,7 +54,7 @@ namespace cil2as.Decompiler.Transforms
 			}
 			finally
 			{
-				_currentNamespaceDeclaration = null;
+				_currentNamespaceDeclaration = outerNamespaceDeclaration;
 			}
 		}
 
