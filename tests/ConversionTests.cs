@@ -28,6 +28,7 @@ namespace cil2as.Tests
 			Assert.Contains("switch (color) {", algorithms);
 			Assert.Contains("} catch (", algorithms);
 			Assert.Contains("} catch ($tmp0: FormatException) {\n\t\t\t\tthrow $tmp0.WithStackTrace();", algorithms);
+			Assert.Contains("catch ($tmp1: OverflowException) {\n\t\t\t\tthrow $tmp1.WithStackTrace();", algorithms);
 			Assert.Contains("return n > threshold;", algorithms);
 			Assert.Contains("return Type.ForClass(List$1);", algorithms);
 			Assert.Contains("return super.Maker_Make$1_T(seed, T);", conversion.File("Samples/Shapes/CopyMaker.as"));

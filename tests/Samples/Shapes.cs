@@ -202,6 +202,10 @@ namespace Samples.Shapes
 			{
 				throw;
 			}
+			catch (OverflowException)
+			{
+				throw;
+			}
 		}
 
 		public static List<T> Filter<T>(List<T> items, Predicate<T> keep)

@@ -43,9 +43,10 @@ namespace cil2as.Decompiler.Transforms
 			foreach (var declaration in nodes.Where(n => n is VariableInitializer || n is CatchClause))
 			{
 				var variable = declaration.Annotation<ILVariable>();
-				if (variable == null)
-					continue;
 				var name = NameOf(declaration);
+				// A catch clause that declares only a type has no name to share.
+				if (variable == null || string.IsNullOrEmpty(name))
+					continue;
 				ILVariable owner;
 				if (!owners.TryGetValue(name, out owner))
 				{
