@@ -65,9 +65,14 @@ namespace cil2as.Decompiler.Transforms.Generics
         private static void ReplaceAssignmentBySetValueForInvocation(AssignmentExpression assignmentExpression)
         {
             var left = (MemberReferenceExpression)assignmentExpression.Left;
+            var value = assignmentExpression.Right.Detach();
+            // A compound assignment stores the field's current value combined with the right side.
+            if (assignmentExpression.Operator != AssignmentOperatorType.Assign)
+                value = new BinaryOperatorExpression(left.Clone().Invoke("ValueFor", GenericTypeExpressionFor(left)),
+                    BinaryOperator.ForAssignmentOperator(assignmentExpression.Operator), value);
 
             assignmentExpression.ReplaceWith(left.Detach()
-                .Invoke("SetValueFor", GenericTypeExpressionFor(left), assignmentExpression.Right.Detach()));
+                .Invoke("SetValueFor", GenericTypeExpressionFor(left), value));
         }
 
         private static Expression GenericTypeExpressionFor(MemberReferenceExpression fieldReferenceExpression)
