@@ -69,7 +69,7 @@ namespace cil2as.Decompiler.Transforms
 			// When the property is an assignment target, the whole assignment becomes a setter
 			// call with the value first and the type second.
 			var assignExpression = memberReferenceExpression.Parent as AssignmentExpression;
-			if (assignExpression != null)
+			if (assignExpression != null && assignExpression.Left == memberReferenceExpression)
 			{
 				ReplaceAssignmentWithInvocation(assignExpression, typeExpression.Type);
 				return null;
@@ -79,6 +79,15 @@ namespace cil2as.Decompiler.Transforms
 				ReplaceMemberReferenceWithInvocation(memberReferenceExpression, typeExpression.Type);
 				return null;
 			}
+		}
+		
+		//the value is visited before the target, since a setter call on the target replaces
+		//the whole assignment, and a value visited after that would be left out of the call
+		public override object VisitAssignmentExpression(AssignmentExpression assignmentExpression, object data)
+		{
+			assignmentExpression.Right.AcceptVisitor(this, data);
+			assignmentExpression.Left.AcceptVisitor(this, data);
+			return null;
 		}
 		
 		static void ReplaceMemberReferenceWithInvocation(Expression expression, AstType type)
