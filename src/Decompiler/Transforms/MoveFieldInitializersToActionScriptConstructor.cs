@@ -27,9 +27,9 @@ namespace cil2as.Decompiler.Transforms
 
 		private static IEnumerable<FieldDeclaration> UserFieldsWithInitializerFrom(TypeDeclaration typeDeclaration)
 		{
-			// Only fields annotated with a FieldDefinition are moved, and only when they have an
-			// initializer.
-			return typeDeclaration.Fields().Where(f => f.HasAnnotation<FieldDefinition>() && f.HasInitializer());
+			// Only instance fields annotated with a FieldDefinition are moved, and only when they
+			// have an initializer; static ones keep theirs, which must run once, not per instance.
+			return typeDeclaration.Fields().Where(f => f.HasAnnotation<FieldDefinition>() && !f.IsStatic() && !f.IsConst() && f.HasInitializer());
 		}
 
 		private ConstructorDeclaration ActionScriptConstructorFor(TypeDeclaration typeDeclaration)
