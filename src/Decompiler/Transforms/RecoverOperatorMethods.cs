@@ -23,7 +23,7 @@ namespace cil2as.Decompiler.Transforms
 			if (method == null) return null;
 
 			binaryOperatorExpression.ReplaceWith(
-				FullTypeNameOf(method.ReturnType).ToIdentifier().Member(method.Name)
+				FullTypeNameOf(method.DeclaringType).ToIdentifier().Member(method.Name)
 					.WithAnnotation(new OriginalMethod(OriginalMethodFinder.OriginalMethodFor(method)))
 					.Invoke(binaryOperatorExpression.Left.Detach(), binaryOperatorExpression.Right.Detach()));
 			return null;
