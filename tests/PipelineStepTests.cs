@@ -63,6 +63,34 @@ namespace cil2as.Tests
 		}
 
 		[Fact]
+		public void EraseStaticFieldsOfGenericTypeDefinitionsKeepsAValueForEachInstantiation()
+		{
+			// With EraseCompoundAssignmentOperators off, the step meets hits += n itself.
+			var cache = Conversion.OfSamples("--types:Samples.Shapes.Cache`1", "--disable-transforms:EraseCompoundAssignmentOperators").File("Samples/Shapes/Cache$1.as");
+
+			Assert.Contains("Cache$1$hits$.SetValueFor(Type.ForClass(Cache$1).MakeGenericType($$genericInstanceType.GetGenericArgument(T)), "
+				+ "Cache$1$hits$.ValueFor(Type.ForClass(Cache$1).MakeGenericType($$genericInstanceType.GetGenericArgument(T))) + n);", cache);
+		}
+
+		[Fact]
+		public void MoveFieldInitializersToActionScriptConstructorLeavesStaticFieldsTheirInitializers()
+		{
+			var cache = Conversion.OfSamples("--types:Samples.Shapes.Cache`1").File("Samples/Shapes/Cache$1.as");
+
+			Assert.Contains("public static var Cache$1$hits$: TypeLocalVariable = new TypeLocalVariable(null);", cache);
+		}
+
+		[Fact]
+		public void IntroduceMethodsInvocationsForGenericStaticPropertiesCallsTheAccessorsWithTheType()
+		{
+			var lamp = Conversion.OfSamples("--types:Samples.Steps.Lamp").File("Samples/Steps/Lamp.as");
+
+			var hitsOfString = "Cache$1.<String>.Cache$1_Hits_Get(Type.ForClass(Cache$1).MakeGenericType(Type.ForClass(String)))";
+			Assert.Contains("this.Lamp$Seen$ = " + hitsOfString + ";", lamp);
+			Assert.Contains("Cache$1.<int>.Cache$1_Hits_Int32_Set(" + hitsOfString + ", Type.ForClass(Cache$1).MakeGenericType(Type.ForClass(int)));", lamp);
+		}
+
+		[Fact]
 		public void UniquifyLocalVariablesRenamesLocalsNamedAlikeInOneMember()
 		{
 			var lamp = Conversion.OfSamples("--types:Samples.Steps.Lamp").File("Samples/Steps/Lamp.as");

@@ -79,6 +79,18 @@ namespace Samples.Shapes
 	public class Cache<T>
 	{
 		private static readonly List<T> shared = new List<T>();
+		private static int hits;
+
+		public static int Hits
+		{
+			get { return hits; }
+			set { hits = value; }
+		}
+
+		public static void Hit(int n)
+		{
+			hits += n;
+		}
 
 		public Entry<int> First()
 		{

@@ -10,6 +10,7 @@ namespace Samples.Steps
 	public class Lamp
 	{
 		public Color Tint;
+		public int Seen;
 
 		public bool IsRed()
 		{
@@ -70,6 +71,12 @@ namespace Samples.Steps
 				counter.Count = e.Message.Length;
 				throw;
 			}
+		}
+
+		public void Look()
+		{
+			Seen = Cache<string>.Hits;
+			Cache<int>.Hits = Cache<string>.Hits;
 		}
 	}
 
