@@ -81,8 +81,8 @@ namespace cil2as.Decompiler.Transforms
 			}
 		}
 		
-		//the value is visited before the target, since a setter call on the target replaces
-		//the whole assignment, and a value visited after that would be left out of the call
+		// The value is visited before the target, since a setter call on the target replaces
+		// the whole assignment, and a value visited after that would be left out of the call.
 		public override object VisitAssignmentExpression(AssignmentExpression assignmentExpression, object data)
 		{
 			assignmentExpression.Right.AcceptVisitor(this, data);
