@@ -57,8 +57,6 @@ namespace cil2as
 		{
 			var failedTypes = new List<TypeDefinition>();
 
-			var ecmaScriptGenerator = _ecmaScriptGenerator;
-
 			var seenTypeNames = new HashSet<string>();
 			foreach (var type in _memberDefinitionProvider.Types)
 			{
@@ -71,7 +69,7 @@ namespace cil2as
 						throw new ApplicationException(string.Format("Type '{0}' is defined in multiple scripts. Please rename one of them.",
 							fullName));
 
-					ecmaScriptGenerator.GenerateActionScriptCodeFor(type);
+					_ecmaScriptGenerator.GenerateActionScriptCodeFor(type);
 
 					// The name is recorded only after generation succeeds, so a type that failed
 					// earlier does not make a later type of the same name a duplicate.
