@@ -104,14 +104,14 @@ namespace cil2as
 
 		protected void WriteCommaSeparatedListOf<T>(IEnumerable<T> items, Action<T> action)
 		{
-			WriteSeparatatedListOf(items, action, ", ");
+			WriteSeparatedListOf(items, action, ", ");
 		}
 
 		/// <summary>
 		/// The separator goes only between items, so an empty sequence writes nothing and one item
 		/// writes no separator.
 		/// </summary>
-		private void WriteSeparatatedListOf<T>(IEnumerable<T> items, Action<T> action, string separator)
+		private void WriteSeparatedListOf<T>(IEnumerable<T> items, Action<T> action, string separator)
 		{
 			IEnumerator<T> e = items.GetEnumerator();
 			if (e.MoveNext())
