@@ -20,17 +20,17 @@ namespace cil2as.Decompiler
         private readonly PackageNameProvider _packageNameProvider;
         private readonly Predicate<IAstTransform> _isEnabledTransform;
         private IAstTransform[] _cachedTransformationPipeline;
-        private readonly ITransformationPipelineProvider _tranformationPipelineProvider;
+        private readonly ITransformationPipelineProvider _transformationPipelineProvider;
 
         public EcmaScriptAstBuilder(
             IServiceProvider serviceProvider,
             PackageNameProvider packageNameProvider,
             DisabledTransforms disabledTransforms,
-			ITransformationPipelineProvider tranformationPipelineProvider)
+			ITransformationPipelineProvider transformationPipelineProvider)
         {
             _serviceProvider = serviceProvider;
             _packageNameProvider = packageNameProvider;
-            _tranformationPipelineProvider = tranformationPipelineProvider;
+            _transformationPipelineProvider = transformationPipelineProvider;
 
             // The predicate is built once here so each transform check is a single lookup rather
             // than a rebuild per node.
@@ -174,7 +174,7 @@ namespace cil2as.Decompiler
 
         private IAstTransform[] ActivateTransformationPipeline()
         {
-            return _tranformationPipelineProvider.ActivateTransformationPipeline();
+            return _transformationPipelineProvider.ActivateTransformationPipeline();
         }
 
 		private IEnumerable<IAstTransform> CreateDecompilationPipeline(DecompilerContext decompilerContext)
