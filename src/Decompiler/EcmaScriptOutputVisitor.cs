@@ -36,13 +36,13 @@ namespace cil2as.Decompiler
 		/// Marks a binary expression to be written with the keyword "in" instead of a C# operator
 		/// symbol. The value must not clash with any operator the tree otherwise carries.
 		/// </summary>
-		const BinaryOperatorType InOperator = (BinaryOperatorType)66;
+		internal const BinaryOperatorType InOperator = (BinaryOperatorType)66;
 
 		/// <summary>
 		/// Marks a unary expression to be written as "delete " plus its operand. The same no-clash
 		/// rule applies as for InOperator.
 		/// </summary>
-		const UnaryOperatorType DeleteOperator = (UnaryOperatorType)66;
+		internal const UnaryOperatorType DeleteOperator = (UnaryOperatorType)66;
 
 		object IAstVisitor<object, object>.VisitAnonymousMethodExpression(AnonymousMethodExpression anonymousMethodExpression, object data)
 		{

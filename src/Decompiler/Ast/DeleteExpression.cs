@@ -11,7 +11,7 @@ namespace cil2as.Decompiler.Ast
 		public DeleteExpression()
 		{
 			// The same code as EcmaScriptOutputVisitor.DeleteOperator.
-			Operator = (UnaryOperatorType) 66;
+			Operator = EcmaScriptOutputVisitor.DeleteOperator;
 		}
 	}
 }

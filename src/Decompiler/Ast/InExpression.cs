@@ -11,7 +11,7 @@ namespace cil2as.Decompiler.Ast
 		public InExpression()
 		{
 			// The same code as EcmaScriptOutputVisitor.InOperator.
-			Operator = (BinaryOperatorType) 66;
+			Operator = EcmaScriptOutputVisitor.InOperator;
 		}
 	}
 }
