@@ -274,9 +274,9 @@ namespace cil2as.Decompiler
             return null;
         }
 
-        private void WriteNamespaceOf(AbstractAnnotatable memberReferenceExpression)
+        private void WriteNamespaceOf(AbstractAnnotatable node)
         {
-            var ns = memberReferenceExpression.Namespace();
+            var ns = node.Namespace();
             if (ns != null)
             {
                 Write(ns.Name);
