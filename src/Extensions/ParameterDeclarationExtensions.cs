@@ -40,8 +40,7 @@ namespace cil2as.Extensions
 
         public static bool IsOut(this ParameterDeclaration parameter)
         {
-            var isOut = parameter.ParameterModifier.HasFlag(ParameterModifier.Out);
-            return isOut;
+            return parameter.ParameterModifier.HasFlag(ParameterModifier.Out);
         }
     }
 }
