@@ -16,7 +16,7 @@ namespace cil2as.Extensions
             // Instance fields are reached through this.name. Static and const fields are reached
             // through the declaring type, since both belong to the type rather than an instance.
             var memberRef = !(field.IsStatic() || field.IsConst())
-                    ? ((Expression)new ThisReferenceExpression()).Member(field.FieldName())
+                    ? new ThisReferenceExpression().Member(field.FieldName())
                     : field.DeclaringType().Reference().Member(field.FieldName());
             return memberRef.WithAnnotations(field);
 		}
