@@ -27,8 +27,8 @@ namespace cil2as.Extensions
         /// </summary>
         public static void RemoveAll<T>(this AstNodeCollection<T> nodes) where T : AstNode
         {
-            foreach (var local in nodes)
-                nodes.Remove(local);
+            foreach (var node in nodes)
+                nodes.Remove(node);
         }
 
         /// <summary>
