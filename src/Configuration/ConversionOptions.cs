@@ -41,10 +41,10 @@ namespace cil2as.Configuration
 
 			};
 			// Options are taken out of args; what remains are the positional arguments.
-			var args1 = os.Parse(args);
+			var positionalArgs = os.Parse(args);
 
 			// At least the output directory is needed; the assemblies list may be empty.
-			if (args1.Count < 1)
+			if (positionalArgs.Count < 1)
 				throw new ArgumentException("Usage:\n" +
 							 "\tcil2as [assemblies] <output directory> [--libid:LibId] [--types:type1,type2] [--with-class-index] [--baseclasslibraries-directory] " +
 							 "[--filter-by-attribute:AttributeTypeName] [--auto] [--blacklist:/path/to/blacklist] " +
@@ -53,10 +53,10 @@ namespace cil2as.Configuration
 							 "[--generate-whitelist:/path/to/whitelist]");
 
 			// The last positional argument is the output directory and all earlier ones are
-			// assemblies. For "a.dll b.dll out", j = 2.
-			int j = args1.Count - 1;
-			result.Assemblies = args1.Take(j).ToArray();
-			result.OutputDir = args1[j];
+			// assemblies. For "a.dll b.dll out", outputDirIndex = 2.
+			int outputDirIndex = positionalArgs.Count - 1;
+			result.Assemblies = positionalArgs.Take(outputDirIndex).ToArray();
+			result.OutputDir = positionalArgs[outputDirIndex];
 			return result;
 		}
 	}
