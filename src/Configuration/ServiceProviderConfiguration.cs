@@ -72,9 +72,9 @@ namespace cil2as.Configuration
 			return modules;
 		}
 
-		private static IMemberDefinitionFilter GetEffectiveFilter(string attributeName, bool auto, string blacklistFile, IEnumerable<ModuleDefinition> module)
+		private static IMemberDefinitionFilter GetEffectiveFilter(string attributeName, bool auto, string blacklistFile, IEnumerable<ModuleDefinition> modules)
 		{
-			var attributeFilter = attributeName == null ? null : new AttributeFilter(GetAttributeTypeFrom(module, attributeName));
+			var attributeFilter = attributeName == null ? null : new AttributeFilter(GetAttributeTypeFrom(modules, attributeName));
 			// Without auto filtering, the attribute filter alone applies, and every member is
 			// accepted when no attribute is named.
 			if (!auto) return attributeFilter ?? (IMemberDefinitionFilter)AnyMemberDefinitionFilter.Default;
