@@ -77,7 +77,7 @@ namespace cil2as.Configuration
 			var attributeFilter = attributeName == null ? null : new AttributeFilter(GetAttributeTypeFrom(modules, attributeName));
 			// Without auto filtering, the attribute filter alone applies, and every member is
 			// accepted when no attribute is named.
-			if (!auto) return attributeFilter ?? (IMemberDefinitionFilter)AnyMemberDefinitionFilter.Default;
+			if (!auto) return attributeFilter ?? AnyMemberDefinitionFilter.Default;
 
 			var blackList = blacklistFile == null ? null : BlacklistMemberDefinitionFilter.FromFile(blacklistFile);
 			// In auto mode a missing attribute means no members are forced in, and a missing
