@@ -22,11 +22,11 @@ namespace cil2as.Configuration
 		private static IEnumerable<TypeDefinition> SelectRequiredTypesFor(IEnumerable<string> cherryPickedMembers, IEnumerable<ModuleDefinition> modules)
 		{
 			var typeList = TypeNamesFromSignatures(cherryPickedMembers).ToList();
-			return from typeDef in
+			return from candidate in
 						   (from m in modules from t in typeList select new { m, t })
 							.Select(a => new { a, typeDef = a.m.GetType(a.t) })
-					where typeDef.typeDef != null
-					select typeDef.typeDef;
+					where candidate.typeDef != null
+					select candidate.typeDef;
 		}
 		
 		private static IEnumerable<string> TypeNamesFromSignatures(IEnumerable<string> cherryPickedMembers)
