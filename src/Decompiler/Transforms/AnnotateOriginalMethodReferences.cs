@@ -23,12 +23,12 @@ namespace cil2as.Decompiler.Transforms
 		public override object VisitMemberReferenceExpression(MemberReferenceExpression memberReferenceExpression, object data)
 		{
 			base.VisitMemberReferenceExpression(memberReferenceExpression, data);
-			var p = memberReferenceExpression.Annotation<PropertyDefinition>();
-			if (p != null)
+			var property = memberReferenceExpression.Annotation<PropertyDefinition>();
+			if (property != null)
 			{
 				// A property access maps to its setter when it is the target of an assignment and
 				// to its getter otherwise.
-				var method = memberReferenceExpression.IsBeingAssignedTo() ? p.SetMethod : p.GetMethod;
+				var method = memberReferenceExpression.IsBeingAssignedTo() ? property.SetMethod : property.GetMethod;
 				AnnotateWithOriginalMethod(memberReferenceExpression, method);
 				return null;
 			}
@@ -47,13 +47,13 @@ namespace cil2as.Decompiler.Transforms
 		{
 			if (methodRef == null)
 				return;
-			var interfaceMethod = OriginalMethodFinder.OriginalMethodFor(methodRef);
+			var originalMethod = OriginalMethodFinder.OriginalMethodFor(methodRef);
 			// Nothing is added when no original method is found, so OriginalMethod.For yields null
 			// for such nodes.
-			if (interfaceMethod == null)
+			if (originalMethod == null)
 				return;
 
-			Annotate(candidateNode, interfaceMethod);
+			Annotate(candidateNode, originalMethod);
 		}
 
 		private static MethodReference MethodReferenceFrom(AstNode memberReference)
@@ -68,9 +68,9 @@ namespace cil2as.Decompiler.Transforms
 			return e.Parent is InvocationExpression && e.Role == Roles.TargetExpression;
 		}
 
-		private static void Annotate(IAnnotatable node, MethodDefinition interfaceMethod)
+		private static void Annotate(IAnnotatable node, MethodDefinition originalMethod)
 		{
-			node.AddAnnotation(new OriginalMethod(interfaceMethod));
+			node.AddAnnotation(new OriginalMethod(originalMethod));
 		}
 	}
 
