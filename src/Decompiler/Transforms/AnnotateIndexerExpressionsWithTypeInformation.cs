@@ -17,10 +17,9 @@ namespace cil2as.Decompiler.Transforms
 		{
 			base.VisitIndexerExpression(indexerExpression, data);
 
-			var target = indexerExpression.Target;
 			// A null result means the target's type could not be inferred, and the indexer is left
 			// untagged.
-			var typeReference = _typeInference.TypeOf(target);
+			var typeReference = _typeInference.TypeOf(indexerExpression.Target);
 
 			if (typeReference == null)
 				return null;
