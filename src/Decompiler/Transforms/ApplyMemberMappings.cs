@@ -443,9 +443,9 @@ namespace cil2as.Decompiler.Transforms
         /// The caller must already have checked the target with IsCharCodeAt, because the cast
         /// assumes a member reference.
         /// </summary>
-        private static void ReplaceCharCodeAtWithCharAt(InvocationExpression last)
+        private static void ReplaceCharCodeAtWithCharAt(InvocationExpression invocation)
         {
-            ((MemberReferenceExpression) last.Target).MemberName = "charAt";
+            ((MemberReferenceExpression) invocation.Target).MemberName = "charAt";
         }
 
         private static bool IsCharCodeAt(Expression expression)
@@ -486,10 +486,7 @@ namespace cil2as.Decompiler.Transforms
             // The location node itself becomes the initializer of "original", so it gets a clone
             // below rather than being reused.
             body.Add(new VariableDeclarationStatement(_primitiveTypeBuilder.Int(), "original", location));
-            // This is the same block as the body, so the if statement sits between the declaration
-            // and the return.
-            var ifStatements = body;
-            ifStatements.Add(new IfElseStatement("original".ToIdentifier().Equal(comparand),
+            body.Add(new IfElseStatement("original".ToIdentifier().Equal(comparand),
                                                  new BlockStatement {location.Clone().Assign(value)}));
             body.Add(new ReturnStatement("original".ToIdentifier()));
 
