@@ -111,8 +111,7 @@ namespace cil2as.Decompiler.Transforms
         {
             var typeNode = typeReference.Resolve();
             // Returns null when the type has no public parameterless instance constructor.
-            MethodDefinition ctorNode = typeNode.Methods.Where(IsPublicInstanceConstructor).FirstOrDefault();
-            return ctorNode;
+            return typeNode.Methods.Where(IsPublicInstanceConstructor).FirstOrDefault();
         }
 
         static Expression DefaultValueForStruct(TypeReference type)
