@@ -128,14 +128,14 @@ namespace cil2as.Decompiler.Transforms
 
 		        // Reads are cast back to the element type; delegate and string elements use a
 		        // direct cast instead.
-		        indexerExpression.ReplaceWith(!RequiresAsCast(elementType)
+		        indexerExpression.ReplaceWith(!RequiresDirectCast(elementType)
 		            ? VisitedNode(() => GetValueFor(indexerExpression).CastTo(elementType))
 		            : VisitedNode(() => GetValueFor(indexerExpression).DirectCastTo(elementType)));
 		    }
 		    return null;
 		}
 
-        private static bool RequiresAsCast(TypeReference elementType)
+        private static bool RequiresDirectCast(TypeReference elementType)
         {
             return elementType.IsDelegate() || IsStringType(elementType);
         }
