@@ -127,12 +127,11 @@ namespace cil2as.Decompiler.Transforms
 		static void AddDefaultConstructorTo(TypeDeclaration typeDeclaration)
 		{
 			var constructor = typeDeclaration.Definition().MandatoryDefaultConstructor();
-			var members = typeDeclaration.Members;
 			var ctorDeclaration = new ConstructorDeclaration {
 				Body = new BlockStatement()
 			};
 			
-			members.Add(MethodDeclarationFrom(ctorDeclaration, constructor));
+			typeDeclaration.Members.Add(MethodDeclarationFrom(ctorDeclaration, constructor));
 		}
 		
 		static MethodDeclaration MethodDeclarationFrom(ConstructorDeclaration ctorDeclaration, MethodDefinition method)
