@@ -50,7 +50,7 @@ namespace cil2as.Decompiler.Transforms
 		{
 			// Clearing first prevents duplicate parameters alongside the full list.
 			typeDeclaration.TypeParameters.Clear();
-			typeDeclaration.TypeParameters.AddRange(((TypeReference) typeDeclaration.Definition()).GenericParameters.Select(TypeParameterDeclarationFromGenericParameter));
+			typeDeclaration.TypeParameters.AddRange(typeDeclaration.Definition().GenericParameters.Select(TypeParameterDeclarationFromGenericParameter));
 		}
 
 		static TypeParameterDeclaration TypeParameterDeclarationFromGenericParameter(GenericParameter genericParameter)
