@@ -94,27 +94,27 @@ namespace cil2as.Decompiler.Transforms
 				static void AddReadImplementationFor (FieldDeclaration field, BlockStatement methodBody)
 				{
 						var fieldRef = field.Reference ();
-						var rn = ReaderParameter.ToIdentifier();
+						var readerRef = ReaderParameter.ToIdentifier();
 
 						var composedType = field.ReturnType as ComposedType;
 						if (composedType != null) {
 								//field of array type
-								methodBody.AddAssignment (fieldRef, ReadArrayInvocation (composedType, rn));							
+								methodBody.AddAssignment (fieldRef, ReadArrayInvocation (composedType, readerRef));							
 								return;
 						}
 						
 						if (IsGenericList (field.ReturnType)) {
-								methodBody.AddAssignment (fieldRef, ReadListInvocation (field.ReturnType, rn));
+								methodBody.AddAssignment (fieldRef, ReadListInvocation (field.ReturnType, readerRef));
 								return;
 						}
 
 						if (field.ReturnType is PrimitiveType) {
-								methodBody.AddAssignment (fieldRef, rn.Invoke (ReaderMethodNameFor(field.ReturnType)));
+								methodBody.AddAssignment (fieldRef, readerRef.Invoke (ReaderMethodNameFor(field.ReturnType)));
 								return;
 						}
 
 						if (UnityEngineTypePredicates.IsGUIStyle (TypeOf(field))) {
-								methodBody.AddAssignment (fieldRef, rn.Invoke ("ReadGUIStyle"));
+								methodBody.AddAssignment (fieldRef, readerRef.Invoke ("ReadGUIStyle"));
 								return;
 						}
 
@@ -123,29 +123,29 @@ namespace cil2as.Decompiler.Transforms
 						// one.
 						if (UnityEngineTypePredicates.ShouldHaveHadSerializableAttribute(TypeOf(field))) {
 								methodBody.AddAssignment(fieldRef, EmptyValueOf(field.ReturnType));
-								methodBody.Add(rn.Invoke("ReadIDeserializable", fieldRef.Clone()));
+								methodBody.Add(readerRef.Invoke("ReadIDeserializable", fieldRef.Clone()));
 								return;
 						}
 
 						// Enums are stored as ints, so the read int is turned back into the enum
 						// value on assignment.
 						if (field.ReturnType.IsEnum()) {
-								methodBody.AddAssignment (fieldRef, EnumMemberReferenceBuilder.ValueOf (field.ReturnType.Clone(), rn.Invoke ("ReadInt")));
+								methodBody.AddAssignment (fieldRef, EnumMemberReferenceBuilder.ValueOf (field.ReturnType.Clone(), readerRef.Invoke ("ReadInt")));
 								return;
 						}
 
 						if (IsUnityEngineObject (TypeOf(field))) {
-								methodBody.AddAssignment (fieldRef, rn.Invoke("ReadUnityEngineObject"	).CastTo(field.ReturnType.Clone()));
+								methodBody.AddAssignment (fieldRef, readerRef.Invoke("ReadUnityEngineObject"	).CastTo(field.ReturnType.Clone()));
 								return;
 						}
 							
 						if (UnityEngineTypePredicates.IsAnimationCurve (TypeOf(field))) {
-								methodBody.AddAssignment (fieldRef, rn.Invoke ("ReadAnimationCurve"));
+								methodBody.AddAssignment (fieldRef, readerRef.Invoke ("ReadAnimationCurve"));
 								return;
 						}
 
 						if (UnityEngineTypePredicates.IsGradient (TypeOf(field))) {
-								methodBody.AddAssignment (fieldRef, rn.Invoke ("ReadGradient"));
+								methodBody.AddAssignment (fieldRef, readerRef.Invoke ("ReadGradient"));
 								return;
 						}
 						
@@ -154,7 +154,7 @@ namespace cil2as.Decompiler.Transforms
 						// is read into a fresh default instance, which also gets its default
 						// constructor called when the type needs one.
 						if (ResolutionExtensions.CheckedResolve (TypeOf(field)).IsSerializable) {
-								methodBody.AddAssignment (fieldRef, rn.Invoke("ReadIDeserializable", EmptyValueOfWithConstructorIfNeeded(field.ReturnType)).CastTo(field.ReturnType.Clone()));
+								methodBody.AddAssignment (fieldRef, readerRef.Invoke("ReadIDeserializable", EmptyValueOfWithConstructorIfNeeded(field.ReturnType)).CastTo(field.ReturnType.Clone()));
 								return;
 						}
 
@@ -228,9 +228,8 @@ namespace cil2as.Decompiler.Transforms
 
 				static bool IsByteArray (AstType elementType)
 				{
-						var et = elementType.OptionalTypeReference ();
-						var isByteArray = et != null && et.MetadataType == MetadataType.Byte;
-						return isByteArray;
+						var typeReference = elementType.OptionalTypeReference ();
+						return typeReference != null && typeReference.MetadataType == MetadataType.Byte;
 				}
 
 				private static AstType CLIArray ()
@@ -473,8 +472,7 @@ namespace cil2as.Decompiler.Transforms
 						var notNull = field.Reference().NotEqual (new NullReferenceExpression());
 
 						var ifTrue = new BlockStatement();
-						var statements = ifTrue.Statements;
-						statements.Add (new ForStatement {
+						ifTrue.Statements.Add (new ForStatement {
 								Initializers = { new VariableDeclarationStatement (_primitiveTypeBuilder.Int (), index.Identifier, 0.ToExpression()) },
 								Condition = index.LessThan (ElementsOfCollectionField(field).Member ("length")),
 								Iterators = {  new UnaryOperatorExpression(UnaryOperatorType.Increment, index.Clone()).ToStatement() },
