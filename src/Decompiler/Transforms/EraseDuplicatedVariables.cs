@@ -83,11 +83,11 @@ namespace cil2as.Decompiler.Transforms
 			return first.FirstOrDefault(a => rest.All(r => r.Contains(a)));
 		}
 
-		static List<BlockStatement> AncestorBlocksOf(VariableInitializer d)
+		static List<BlockStatement> AncestorBlocksOf(VariableInitializer initializer)
 		{
 			// Stops at the method so that blocks of an enclosing type or method never count as
 			// common ancestors.
-			return d.Ancestors.TakeWhile(a => !(a is MethodDeclaration)).OfType<BlockStatement>().ToList();
+			return initializer.Ancestors.TakeWhile(a => !(a is MethodDeclaration)).OfType<BlockStatement>().ToList();
 		}
 
 		static void CreateCommonDeclarationOn(BlockStatement block, ILVariable variable, VariableDeclarationStatement template)
