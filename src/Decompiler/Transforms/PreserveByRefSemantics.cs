@@ -90,7 +90,7 @@ namespace cil2as.Decompiler.Transforms
 
 		public override object VisitAssignmentExpression(AssignmentExpression assignmentExpression, object data)
 		{
-			var variable = ByRefStructParameterFor(assignmentExpression.Left);
+			var variable = NonStructByRefParameterFor(assignmentExpression.Left);
 			if (variable == null)
 				return base.VisitAssignmentExpression(assignmentExpression, data);
 
@@ -100,7 +100,7 @@ namespace cil2as.Decompiler.Transforms
 
 			// When the assignment's result is used as a value, it is cast back to the element
 			// type, since the value member does not carry it.
-			if (IsTypeOfExpressionIsRelevantToItsParent(assignmentExpression))
+			if (IsTypeOfExpressionRelevantToItsParent(assignmentExpression))
 				AddCastToAssignmentToOriginalType(assignmentExpression, variable);
 
 			return null;
@@ -111,7 +111,7 @@ namespace cil2as.Decompiler.Transforms
 			assignmentExpression.ReplaceWith(assignmentExpression.Clone().CastTo(ElementType.For(variable.Type)));
 		}
 
-		private static bool IsTypeOfExpressionIsRelevantToItsParent(AssignmentExpression assignmentExpression)
+		private static bool IsTypeOfExpressionRelevantToItsParent(AssignmentExpression assignmentExpression)
 		{
 			// An assignment directly under a statement has its result thrown away, so no cast is
 			// needed.
@@ -120,7 +120,7 @@ namespace cil2as.Decompiler.Transforms
 
 		public override object VisitIdentifierExpression(IdentifierExpression identifierExpression, object data)
 		{
-			var parameter = ByRefStructParameterFor(identifierExpression);
+			var parameter = NonStructByRefParameterFor(identifierExpression);
 			// Other identifiers have no children, so returning without a base visit loses nothing.
 			if (parameter == null)
 				return null;
@@ -133,7 +133,7 @@ namespace cil2as.Decompiler.Transforms
 
 		public override object VisitUnaryOperatorExpression(UnaryOperatorExpression unaryOperatorExpression, object data)
 		{
-			var parameter = ByRefStructParameterFor(unaryOperatorExpression.Expression);
+			var parameter = NonStructByRefParameterFor(unaryOperatorExpression.Expression);
 			if (parameter == null)
 				return base.VisitUnaryOperatorExpression(unaryOperatorExpression, data);
 
@@ -150,7 +150,7 @@ namespace cil2as.Decompiler.Transforms
 			return ByRefMemberReferenceBuilder.Value(e.Clone());
 		}
 
-		private static ILVariable ByRefStructParameterFor(Expression e)
+		private static ILVariable NonStructByRefParameterFor(Expression e)
 		{
 			var parameter = e.Annotation<ILVariable>();
 			if (parameter == null || !IsNonStructByRefParameter(parameter))
@@ -160,7 +160,7 @@ namespace cil2as.Decompiler.Transforms
 
 		private static bool IsMapped(MethodReference method)
 		{
-			return method.Name == "CompareExchange" && ((MemberReference) method.DeclaringType).FullName == "System.Threading.Interlocked";
+			return method.Name == "CompareExchange" && method.DeclaringType.FullName == "System.Threading.Interlocked";
 		}
 
 		private void PreserveSemanticsForInvocationArgument(Expression argument, TypeReference parameterType)
@@ -222,7 +222,7 @@ namespace cil2as.Decompiler.Transforms
 			// element type.
 			var assignedValue = parameterType.MetadataType == variableType.MetadataType
 				? (Expression) ExpressionExtensions.ToIdentifier("$value$")
-				: ((Expression) ExpressionExtensions.ToIdentifier("$value$")).CastTo(AstTypeFor(variableType));
+				: ExpressionExtensions.ToIdentifier("$value$").CastTo(AstTypeFor(variableType));
 
 			var body = new BlockStatement();
 			body.Add(ExpressionExtensions.Assign(value.Clone(), assignedValue));
