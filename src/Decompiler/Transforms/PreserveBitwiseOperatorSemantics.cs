@@ -62,9 +62,9 @@ namespace cil2as.Decompiler.Transforms
       return CoercionToPrimitiveType(TypeSystem().Boolean, "Boolean", binaryOperatorExpression);
     }
 
-    private InvocationExpression CoercionToInt(Expression left)
+    private InvocationExpression CoercionToInt(Expression expression)
     {
-      return CoercionToPrimitiveType(TypeSystem().Int32, "int", left);
+      return CoercionToPrimitiveType(TypeSystem().Int32, "int", expression);
     }
 
 		private TypeSystem TypeSystem()
@@ -75,14 +75,14 @@ namespace cil2as.Decompiler.Transforms
 		static InvocationExpression CoercionToPrimitiveType(TypeReference type, string primitiveTypeName, Expression e)
 		{
       // Typing the call keeps later type inference working on the new node.
-      return ((Expression) ExpressionExtensions.ToIdentifier(primitiveTypeName)).Invoke(e).WithTypeInformation(type);
+      return ExpressionExtensions.ToIdentifier(primitiveTypeName).Invoke(e).WithTypeInformation(type);
 		}
 
-		bool IsBoolean(Expression left)
+		bool IsBoolean(Expression expression)
 		{
-			var typeOf = _typeInference.TypeOf(left);
+			var type = _typeInference.TypeOf(expression);
 
-			return typeOf != null && typeOf.MetadataType == MetadataType.Boolean;
+			return type != null && type.MetadataType == MetadataType.Boolean;
 		}
 	}
 }
