@@ -46,7 +46,7 @@ namespace cil2as.Decompiler.Transforms
 
 		static InvocationExpression MathFloor(Expression expression)
 		{
-			return ((Expression) ExpressionExtensions.ToIdentifier("Math")).Member("floor").Invoke(expression);
+			return ExpressionExtensions.ToIdentifier("Math").Member("floor").Invoke(expression);
 		}
 
 		/// <summary>
@@ -56,7 +56,7 @@ namespace cil2as.Decompiler.Transforms
 		static Expression TruncateTowardZero(Expression expression, TypeReference type)
 		{
 			var quotient = ExpressionExtensions.ToIdentifier("$q");
-			var body = new BlockStatement { quotient.LessThan(0.ToExpression()).Conditional(((Expression) ExpressionExtensions.ToIdentifier("Math")).Member("ceil").Invoke(quotient.Clone()), MathFloor(quotient.Clone())).Return() };
+			var body = new BlockStatement { quotient.LessThan(0.ToExpression()).Conditional(ExpressionExtensions.ToIdentifier("Math").Member("ceil").Invoke(quotient.Clone()), MathFloor(quotient.Clone())).Return() };
 			return new AnonymousMethodExpression(body, new ParameterDeclaration(ActionScriptAstNodeBuilder.AstTypeFor(type), "$q")).CastTo(type).Invoke(expression);
 		}
 
