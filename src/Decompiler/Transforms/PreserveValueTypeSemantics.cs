@@ -366,13 +366,10 @@ namespace cil2as.Decompiler.Transforms
         public static Expression Assign(Expression expression, Expression value)
         {
             // The annotation marks that Assign returns the target itself and not a copy.
-            var assignMethodInvocation =
-                (InvocationExpression) expression
+            return expression
                     .Member(AssignMethodName).InCil2AsNamespace()
                     .Invoke(value)
                     .WithAnnotation(new IntroducedMethodReturningNonCopiedThis());
-            
-            return assignMethodInvocation;
         }
 
         private InvocationExpression CopyOf(Expression expression, string copyMethodName)
@@ -380,7 +377,7 @@ namespace cil2as.Decompiler.Transforms
             TypeReference sourceType = TypeOf(expression);
             // The copy carries the source type so later type inference on the new node still sees
             // the struct type.
-            return ((InvocationExpression) expression.Member(copyMethodName).InCil2AsNamespace().Invoke())
+            return expression.Member(copyMethodName).InCil2AsNamespace().Invoke()
                 .WithTypeInformation(sourceType);
         }
 
