@@ -15,10 +15,10 @@ namespace cil2as.Decompiler.Transforms
 			// Children are visited first, so a string indexer in the target or the arguments is
 			// replaced too.
 			base.VisitIndexerExpression(indexerExpression, data);
-			var method = indexerExpression.Annotation<PropertyDefinition>();
-			if (method == null) return null;
+			var property = indexerExpression.Annotation<PropertyDefinition>();
+			if (property == null) return null;
 			// Only the Chars indexer on System.String is matched; other indexers are left alone.
-			if (method.Name != "Chars" || method.DeclaringType.FullName != "System.String") return null;
+			if (property.Name != "Chars" || property.DeclaringType.FullName != "System.String") return null;
 
 			indexerExpression.ReplaceWith(
 				indexerExpression.Target.Detach().Invoke("charCodeAt", indexerExpression.Arguments.DetachAll()));
