@@ -54,7 +54,7 @@ namespace cil2as.Decompiler.Transforms {
 			AstType memberInfoType,
 			IEnumerable<Expression> memberInfoExpressions
 		) {
-			var fieldInfoGenerator = new MethodDeclaration {
+			var memberInfoGenerator = new MethodDeclaration {
 				Modifiers = Modifiers.Public | Modifiers.Static,
 				Name = generatorMethodName,
 
@@ -72,7 +72,7 @@ namespace cil2as.Decompiler.Transforms {
 					/* e.g. return [new MemberInfoType($t, typeof binding, "alpha", true), ...] ; */
 				}
 			};
-			typeDeclaration.Members.Add(fieldInfoGenerator);
+			typeDeclaration.Members.Add(memberInfoGenerator);
 		}
 
 		IEnumerable<Expression> FieldInfosFor(TypeDeclaration typeDeclaration) {
