@@ -119,9 +119,9 @@ namespace cil2as.Decompiler.Transforms
 				if (!IsValueForInvocationOnStaticField(invocationExpression.Target))
 					return null;
 				
-				var exp = invocationExpression.Parent as ReturnStatement;
+				var returnStatement = invocationExpression.Parent as ReturnStatement;
 				// Only returned results are cast, and void-returning methods are skipped.
-				if (exp == null) //if not return statement, do not cast, we aren't using the return value anyway
+				if (returnStatement == null) //if not return statement, do not cast, we aren't using the return value anyway
 					return null;
 				
 				var methodDeclaration = invocationExpression.EnclosingMethod();
