@@ -81,12 +81,12 @@ namespace cil2as.Decompiler.Transforms
             return new AstType[0];
         }
 
-        private static void ReplaceTypeReferenceOf(IAnnotatable simpleType, GenericInstanceType genericInstanceType)
+        private static void ReplaceTypeReferenceOf(IAnnotatable astType, GenericInstanceType genericInstanceType)
         {
             // The old annotation is removed so that only the instantiated TypeReference remains on
             // the node.
-            simpleType.RemoveAnnotations<TypeReference>();
-            simpleType.AddAnnotation(genericInstanceType);
+            astType.RemoveAnnotations<TypeReference>();
+            astType.AddAnnotation(genericInstanceType);
         }
 
         private static GenericInstanceType InstantiateGenericType(TypeReference typeRef, IEnumerable<AstType> typeArguments)
