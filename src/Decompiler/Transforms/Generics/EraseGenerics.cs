@@ -192,7 +192,7 @@ namespace cil2as.Decompiler.Transforms.Generics
         void IntroduceCastForArgumentsOfGenericType(InvocationExpression invocationExpression, IMethodSignature method)
         {
             var castableArguments = invocationExpression.Arguments
-                .Zip((IEnumerable<ParameterDefinition>)method.Parameters, Tuple.Create)
+                .Zip(method.Parameters, Tuple.Create)
                 .Where(CanCastToOriginalType);
 
             foreach (var t in castableArguments)
