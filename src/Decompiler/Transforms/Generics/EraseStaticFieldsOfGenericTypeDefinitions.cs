@@ -84,10 +84,10 @@ namespace cil2as.Decompiler.Transforms.Generics
 
         private bool IsReferenceToStaticFieldOfGenericType(Expression expression)
         {
-            var fieldDefinition = expression.Annotation<FieldReference>();
+            var fieldReference = expression.Annotation<FieldReference>();
             // References without a FieldReference annotation, such as locals or properties, are
             // left untouched.
-            return fieldDefinition != null && IsStaticFieldOfGenericType(fieldDefinition.Resolve());
+            return fieldReference != null && IsStaticFieldOfGenericType(fieldReference.Resolve());
         }
 
         private static bool IsStaticFieldOfGenericType(FieldDeclaration fieldDeclaration)
