@@ -25,9 +25,7 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 
 		public static bool IsAnnotatedWithOnlyMarshallFirstFieldAttribute(TypeDefinition type)
 		{
-			var customAttributes = type.CustomAttributes;
-
-			return customAttributes.Any(a => a.AttributeType.Name == "MarshallOnlyFirstField");
+			return type.CustomAttributes.Any(a => a.AttributeType.Name == "MarshallOnlyFirstField");
 		}
 
 		static bool IsSupportedValueType(TypeDefinition type)
