@@ -62,13 +62,13 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 
 		private static IEnumerable<TypeDefinition> AllBaseTypesOf(TypeDefinition type)
 		{
-			var ti = type.BaseType;
-			while (ti != null)
+			var baseType = type.BaseType;
+			while (baseType != null)
 			{
-				var td = ti.Resolve();
-				yield return td;
+				var baseTypeDefinition = baseType.Resolve();
+				yield return baseTypeDefinition;
 				// Stops once BaseType is null, at the root of the hierarchy.
-				ti = td.BaseType;
+				baseType = baseTypeDefinition.BaseType;
 			}
 		}
 
