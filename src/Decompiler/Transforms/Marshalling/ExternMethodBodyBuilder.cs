@@ -363,8 +363,7 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 
         private static Expression SizeOfArrayElementIn(ArrayType arrayType)
         {
-            var elementType = arrayType.ElementType;
-            return SizeOf(elementType);
+            return SizeOf(arrayType.ElementType);
         }
 
         private static Expression SizeOf(TypeReference type)
