@@ -475,11 +475,11 @@ namespace cil2as.Decompiler.Transforms.Marshalling
         private static IEnumerable<Statement> StructArrayElementMarshalling(UPPReplaceMemoryBuilder builder,
             TypeReference arrayElementType, IndexerExpression arrayElement, Expression sizeOfVariable)
         {
-            yield return StructUnmarshallingOf(arrayElement, builder).ToStatement();
+            yield return StructMarshallingOf(arrayElement, builder).ToStatement();
             yield return PtrIncrementByExpression(builder, sizeOfVariable.Clone());
         }
 
-        private static InvocationExpression StructUnmarshallingOf(Expression expression,
+        private static InvocationExpression StructMarshallingOf(Expression expression,
             UPPReplaceMemoryBuilder builder)
         {
             return StructMarshallingInvocation(expression, "MarshalTo", builder);
