@@ -393,14 +393,13 @@ namespace cil2as.Decompiler.Transforms.Marshalling
         private Statement ArrayMarshallingOf(ParameterDeclaration parameter, Expression arrayLength)
         {
             var arrayExpression = parameter.Reference();
-            Expression stringPtr = DataPtrFor(parameter.Name);
-            var stringPtrVariable = UniqueIntVariableInitializedTo(stringPtr);
-            var builder = new UPPReplaceMemoryBuilder(stringPtrVariable.VariableName());
+            var arrayPtrVariable = UniqueIntVariableInitializedTo(DataPtrFor(parameter.Name));
+            var builder = new UPPReplaceMemoryBuilder(arrayPtrVariable.VariableName());
 
             var parameterType = (ArrayType)TypeOf(parameter);
             bool isByteArray = parameterType.IsByteArray();
             var arrayLengthVariable = UniqueIntVariableInitializedTo(parameter.Reference().Member("Length"));
-            var variables = new List<Statement> { stringPtrVariable, arrayLengthVariable };
+            var variables = new List<Statement> { arrayPtrVariable, arrayLengthVariable };
             var sizeOfElementVariable = SizeOfElementVariable(parameterType, variables);
 
             // Layout of a non-null array is a 4-byte element count followed by the elements; byte
@@ -411,7 +410,7 @@ namespace cil2as.Decompiler.Transforms.Marshalling
                     builder.IntWrite(arrayLengthVariable.Reference()),
                     builder.PtrVariableIncrement().ToStatement(),
                     isByteArray
-                        ? WriteBytesToHeap(arrayExpression.Clone(), stringPtrVariable.Reference(),
+                        ? WriteBytesToHeap(arrayExpression.Clone(), arrayPtrVariable.Reference(),
                             arrayLengthVariable.Reference())
                         : ArrayMarshallingLoop(builder, arrayExpression.Clone(), arrayLengthVariable.Reference(),
                             y => ArrayElementMarshalling(builder, y, parameter,
