@@ -91,9 +91,9 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 			// Any other expression is evaluated once into a uniquely named temporary, then
 			// written. This keeps a side-effecting expression from being evaluated inside the
 			// write call itself.
-			var rv = UniqueVariableDeclarationOf(type, expression);
-			yield return rv;
-			yield return write(rv.Reference());
+			var temporary = UniqueVariableDeclarationOf(type, expression);
+			yield return temporary;
+			yield return write(temporary.Reference());
 		}
 
 		protected VariableDeclarationStatement UniqueIntVariableInitializedTo(Expression initializer)
