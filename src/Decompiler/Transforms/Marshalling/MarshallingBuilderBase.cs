@@ -287,7 +287,7 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 							                                                  arrayElementCount.Reference()
 						                                                  }
 					                                                  }.WithTypeInformation(arrayType)).ToStatement(),
-					                             arrayType.IsByteArray() ? ReadBytesFromHeap(array.Clone(), nullCheckVariable.Reference(), arrayElementCount.Reference()) : ArrayMarshallingLoop(memoryBuilder, array.Clone(), arrayElementCount.Reference(), _ => ArrayElementUnmarshalling(memoryBuilder, array.Clone(), _, arrayType, sizeOfElementVariable)),
+					                             arrayType.IsByteArray() ? ReadBytesFromHeap(array.Clone(), nullCheckVariable.Reference(), arrayElementCount.Reference()) : ArrayMarshallingLoop(memoryBuilder, array.Clone(), arrayElementCount.Reference(), loopVariable => ArrayElementUnmarshalling(memoryBuilder, array.Clone(), loopVariable, arrayType, sizeOfElementVariable)),
 					                             lengthInBytes,
 					                             new UPPReplaceMemoryBuilder(lengthInBytes.VariableName()).IntWrite(arrayPtr.Reference()),
 											UnityNativeFree(lengthInBytes.Reference()).ToStatement()
