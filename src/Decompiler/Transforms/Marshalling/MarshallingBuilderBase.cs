@@ -262,7 +262,7 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 			// Reserves the int just below the current native stack pointer as scratch space. It is
 			// declared only inside the non-null branch, after the elements are read, so it is
 			// evaluated at that point.
-			var lengthInBytes = UniqueIntVariableInitializedTo(CurrentStackPointer().Minus(4));
+			var freeArgsPtr = UniqueIntVariableInitializedTo(CurrentStackPointer().Minus(4));
 
 			List<Statement> variableInitializers;
 			// The assignment inside the argument list is deliberate. The element count goes first
@@ -288,9 +288,9 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 						                                                  }
 					                                                  }.WithTypeInformation(arrayType)).ToStatement(),
 					                             arrayType.IsByteArray() ? ReadBytesFromHeap(array.Clone(), nullCheckVariable.Reference(), arrayElementCount.Reference()) : ArrayMarshallingLoop(memoryBuilder, array.Clone(), arrayElementCount.Reference(), loopVariable => ArrayElementUnmarshalling(memoryBuilder, array.Clone(), loopVariable, arrayType, sizeOfElementVariable)),
-					                             lengthInBytes,
-					                             new UPPReplaceMemoryBuilder(lengthInBytes.VariableName()).IntWrite(arrayPtr.Reference()),
-											UnityNativeFree(lengthInBytes.Reference()).ToStatement()
+					                             freeArgsPtr,
+					                             new UPPReplaceMemoryBuilder(freeArgsPtr.VariableName()).IntWrite(arrayPtr.Reference()),
+											UnityNativeFree(freeArgsPtr.Reference()).ToStatement()
 					             )
 				       }
 			       };
