@@ -10,7 +10,6 @@ namespace cil2as.Decompiler.Ast
 	{
 		public DeleteExpression()
 		{
-			// The same code as EcmaScriptOutputVisitor.DeleteOperator.
 			Operator = EcmaScriptOutputVisitor.DeleteOperator;
 		}
 	}

@@ -10,7 +10,6 @@ namespace cil2as.Decompiler.Ast
 	{
 		public InExpression()
 		{
-			// The same code as EcmaScriptOutputVisitor.InOperator.
 			Operator = EcmaScriptOutputVisitor.InOperator;
 		}
 	}
