@@ -487,7 +487,7 @@ namespace cil2as.Decompiler.Transforms
             // below rather than being reused.
             body.Add(new VariableDeclarationStatement(_primitiveTypeBuilder.Int(), "original", location));
             body.Add(new IfElseStatement("original".ToIdentifier().Equal(comparand),
-                                                 new BlockStatement {location.Clone().Assign(value)}));
+                                         new BlockStatement {location.Clone().Assign(value)}));
             body.Add(new ReturnStatement("original".ToIdentifier()));
 
             var anonymousMethod = new AnonymousMethodExpression(body);
