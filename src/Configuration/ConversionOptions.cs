@@ -19,7 +19,7 @@ namespace cil2as.Configuration
 		public string[] SpecificTypes;
 		public string[] DisabledTransforms;
 		public List<string> CherryPickedMembers = new List<string>();
-		public string BaseClassLibarariesDirectory;
+		public string BaseClassLibrariesDirectory;
 		public bool Javascript = false;
 
 		public static ConversionOptions Parse(params string[] args)
@@ -37,7 +37,7 @@ namespace cil2as.Configuration
 				{ "types:", v => result.SpecificTypes = v.Split(',') },
 				{ "disable-transforms:", v => result.DisabledTransforms = v.Split(',') },
 				{ "cherry-pick:", v => result.CherryPickedMembers.Add(v) },
-				{ "baseclasslibraries-directory:", v => result.BaseClassLibarariesDirectory = v}
+				{ "baseclasslibraries-directory:", v => result.BaseClassLibrariesDirectory = v}
 
 			};
 			// Options are taken out of args; what remains are the positional arguments.

@@ -15,7 +15,7 @@ namespace cil2as.Configuration
 		{
 			// Modules are read first because the attribute filter and the default library id both
 			// need them.
-			var moduleDefinitions = ReadModules(options.Assemblies, options.BaseClassLibarariesDirectory);
+			var moduleDefinitions = ReadModules(options.Assemblies, options.BaseClassLibrariesDirectory);
 			var filter = GetEffectiveFilter(options.FilterAttributeName, options.AutoFiltering, options.BlacklistFile, moduleDefinitions);
 			// The whitelist wraps the effective filter, so a type must pass both the whitelist and
 			// the underlying filter.
@@ -59,11 +59,11 @@ namespace cil2as.Configuration
 			return new GendarmeWhiteListGenerator(outputFileName);
 		}
 
-		private static ModuleDefinition[] ReadModules(IEnumerable<string> assemblyFiles, string baseClassLibarariesDirectory)
+		private static ModuleDefinition[] ReadModules(IEnumerable<string> assemblyFiles, string baseClassLibrariesDirectory)
 		{
 			var assemblyResolver = new MultiAssemblyResolver(assemblyFiles);
-			if (baseClassLibarariesDirectory != null)
-				assemblyResolver.AddSearchDirectory(baseClassLibarariesDirectory);
+			if (baseClassLibrariesDirectory != null)
+				assemblyResolver.AddSearchDirectory(baseClassLibrariesDirectory);
 			// Immediate reading loads the whole module up front rather than on demand.
 			var modules = assemblyFiles.Select(assemblyFile => ModuleDefinition.ReadModule(assemblyFile, new ReaderParameters { AssemblyResolver = assemblyResolver, ReadingMode = ReadingMode.Immediate })).ToArray();
 			// Registration comes after reading, so references between input assemblies resolve to

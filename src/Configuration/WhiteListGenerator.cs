@@ -62,11 +62,11 @@ namespace cil2as.Configuration
 			using (var @out = new StreamWriter(_outputFileName))
 			{
 				foreach (var whiteListedType in _whiteListedTypes)
-					DumpTypeDefintion(@out, whiteListedType);
+					DumpTypeDefinition(@out, whiteListedType);
 			}
 		}
 
-		private static void DumpTypeDefintion(TextWriter @out, TypeDefinition typeDefinition)
+		private static void DumpTypeDefinition(TextWriter @out, TypeDefinition typeDefinition)
 		{
 			// Writes "Name {" for each type; the doubled brace is format escaping for a literal
 			// "{".
