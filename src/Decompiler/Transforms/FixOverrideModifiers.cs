@@ -41,13 +41,13 @@ namespace cil2as.Decompiler.Transforms
 
 		private static bool MethodFromInheritedInterfaceIsExplicitlyImplementedBy(MethodDefinition method)
 		{
-			var interfaceMethod = InterfaceMethodExplicitelyImplementedBy(method);
+			var interfaceMethod = InterfaceMethodExplicitlyImplementedBy(method);
 			// SingleOrDefault throws if a method explicitly implements more than one interface
 			// method.
 			return method.DeclaringType.BaseType.Implements(interfaceMethod.DeclaringType);
 		}
 
-		private static MethodReference InterfaceMethodExplicitelyImplementedBy(MethodDefinition method)
+		private static MethodReference InterfaceMethodExplicitlyImplementedBy(MethodDefinition method)
 		{
 			return method.Overrides.SingleOrDefault();
 		}

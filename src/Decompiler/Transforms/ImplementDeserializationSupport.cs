@@ -248,7 +248,7 @@ namespace cil2as.Decompiler.Transforms
 								return ReadEnumCollectionInvocation (elementType, readerRef, collectionType);
 
 						if (ShouldCollectionCodePathsUseIDeserializable (elementType))
-								return ReadIdeserializableCollectionInvocation (elementType, readerRef, collectionType);
+								return ReadIDeserializableCollectionInvocation (elementType, readerRef, collectionType);
 
 						if (collectionType == "Array" && IsByteArray(elementType))
 								return ReadByteArrayInvocation (readerRef);
@@ -261,7 +261,7 @@ namespace cil2as.Decompiler.Transforms
 						return readerRef.Invoke("ReadByteArray");
 				}
 
-				static InvocationExpression ReadIdeserializableCollectionInvocation (AstType elementType, Expression readerRef, string collectionType)
+				static InvocationExpression ReadIDeserializableCollectionInvocation (AstType elementType, Expression readerRef, string collectionType)
 				{
 						return readerRef.Invoke ("ReadIDeserializable" + collectionType,
 						                         DefaultValueBuilder.DefaultValueFunctionReferenceFor(elementType.Clone ()));
